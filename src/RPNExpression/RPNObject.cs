@@ -171,6 +171,7 @@ namespace RPNExpression
         pEnvironment.RegisterFunction(typeof(StrToDateFunction));
         pEnvironment.RegisterFunction(typeof(StrToNumFunction));
         pEnvironment.RegisterFunction(typeof(StrToTimeFunction));
+        pEnvironment.RegisterFunction(typeof(TimeFunction));
         pEnvironment.RegisterFunction(typeof(TimeToStrFunction));
         pEnvironment.RegisterFunction(typeof(TrimFunction));
         pEnvironment.RegisterFunction(typeof(UpperFunction));
