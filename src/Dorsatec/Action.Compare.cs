@@ -48,6 +48,7 @@ namespace Dorsatec
         private bool ignoreError;
         private bool stopOnError;
         private string goToError;
+        private string regex;
         /// <summary>
         /// It starts empty so that execute can test it with Equals even when init never sets it. An
         /// empty expression selects the operand comparison.
@@ -75,7 +76,7 @@ namespace Dorsatec
                 }
                 else if (DorsatecUtils.asBoolean("$0268", properties))
 				{
-					expression = DorsatecUtils.asString("$0168", properties) ;
+					regex = DorsatecUtils.asString("$0168", properties) ;
 					useActionValue2 = DorsatecUtils.asBoolean("$0052", properties) ;	 
 					actionValue2 = DorsatecUtils.asString("$0054", properties) ;	
 					staticValue2 = DorsatecUtils.asString("$0053", properties) ;	 
@@ -167,8 +168,10 @@ namespace Dorsatec
                          s2 = staticValue2;
                      
 
-                     //// numeric comparison
-                     if (compareNumeric)
+                     //// regex on value 2, else numeric comparison
+                     if (regex != null)
+                         bResult = System.Text.RegularExpressions.Regex.IsMatch(s2, regex, System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+                     else if (compareNumeric)
                      {
                          // Both operands go through StrToNum for every test. An unrecognised
                          // operator reports an error and leaves bResult false, so the false target

@@ -436,7 +436,7 @@ namespace Dorsatec {
                             }
                         } else if(textFrom == TEXT_FROM_END) {
                             if(textStart > 1) {
-                                result = fullText.Substring(0, fullText.Length-textEnd) + fullText.Substring(fullText.Length-textStart+1, fullText.Length-textEnd-1);
+                                result = fullText.Substring(0, fullText.Length-textEnd) + fullText.Substring(fullText.Length-textStart+1, textStart-1);
                             } else {
                                 result = fullText.Substring(0, fullText.Length-textEnd);
                             }
@@ -602,7 +602,7 @@ namespace Dorsatec {
                             if(dt.Date == dt) {
                                 result = string.Format("{0:yyyy-MM-dd}", dt);
                             } else {
-                                result = string.Format("{0:yyyy-MM-dd hh:mm:ss}", dt);
+                                result = string.Format("{0:yyyy-MM-dd HH:mm:ss}", dt);
                             }
                         } else {
                             result = ee.ToString();

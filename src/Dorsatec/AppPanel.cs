@@ -501,6 +501,11 @@ namespace Dorsatec
 					trigger.name = triggerSection[0];
 					trigger.init(triggerSection);
 					triggers.Add(trigger);
+				} else if(DorsatecUtils.controlType(triggerSection, "Timer")) {
+					TriggerTimer trigger = new TriggerTimer(parent);
+					trigger.name = triggerSection[0];
+					trigger.init(triggerSection);
+					triggers.Add(trigger);
 				} else {
 					parent.reportError("Unknown trigger " + triggerSection[1], "");
 				}
@@ -612,7 +617,7 @@ namespace Dorsatec
 				return;
 			}
 			if(name.Equals("SyncInterval")) {
-				DorsatecUtils.syncInterval = 0;
+				DorsatecUtils.syncInterval = int.Parse(value);
 				return;
 			}
 			
