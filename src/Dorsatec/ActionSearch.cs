@@ -335,9 +335,6 @@ namespace Dorsatec
                         sep = "";
                         for (int i = 0; i < searchFields.Count; i++)
                         {
-                            resultFields.Add(searchFields[i]);
-                            RapField fld = tbl.findFieldByLocalName(searchFields[i]);
-                            memFields.Add(fld.displayName);
                             sql += sep + searchFields[i];
                             sep = ", ";
                         }
@@ -566,7 +563,7 @@ namespace Dorsatec
                             RapField fld = findDbField(searchFields[i]);
                             if (fld == null)
                             {
-                                parent.reportError("Error in action " + name, "Cannot find search field " + searchFields[i]);
+                                throw new Exception("Cannot find search field " + searchFields[i]);
                             }
                             ids += tbl.findFieldByDisplayName(fld.displayName).cdsId + ";";
                         }
@@ -684,7 +681,7 @@ namespace Dorsatec
                         RapField fld = findDbField(searchFields[i]);
                         if (fld == null)
                         {
-                            parent.reportError("Error in action " + name, "Cannot find search field " + searchFields[i]);
+                            throw new Exception("Cannot find search field " + searchFields[i]);
                         }
                         ids += tbl.findFieldByDisplayName(fld.displayName).cdsId + ";";
                     }

@@ -312,7 +312,7 @@ namespace Dorsatec {
                                             type = "REAL";
                                         }
 
-                                        if (reader.GetFieldType(idx).Name == "Integer"){
+                                        if (reader.GetFieldType(idx).Name == "Int64"){
                                             type = "INTEGER";
                                         }
                                     }
@@ -679,10 +679,11 @@ namespace Dorsatec {
 		public void Next(){
 			if (enableSelect && rows.Count > 0){
 				if (usePager){
-					if (selectedRow < memoryDataset.getRecordCount()){
+					if (selectedRow + (page - 1)*numOfVisibleRows < memoryDataset.getRecordCount() - 1){
 						int newRow = selectedRow + 1;
-						if (newRow >= page*numOfVisibleRows){
+						if (newRow >= numOfVisibleRows){
 							btnNext_Click(null, null);
+							newRow = 0;
 						}
 						setSelectedRow(newRow);
 						jumpAfterUpDown();
@@ -713,11 +714,12 @@ namespace Dorsatec {
 		}
 		
 		public void Prior(){
-			if (enableSelect && selectedRow > 0 && rows.Count > 0){
+			if (enableSelect && selectedRow + (page - 1)*numOfVisibleRows > 0 && rows.Count > 0){
 				int newRow = selectedRow - 1;
 				if (usePager){
-					if (newRow < (page - 1)*numOfVisibleRows){
+					if (newRow < 0){
 						btnPrior_Click(null, null);
+						newRow = numOfVisibleRows - 1;
 					}
 					setSelectedRow(newRow);
 					jumpAfterUpDown();
@@ -916,6 +918,7 @@ namespace Dorsatec {
 				
 			} finally {
 				grid.ResumeLayout();
+				parent.hideWorkingDialog();
 			}
 			
 			if (headerVisible){
@@ -1394,7 +1397,7 @@ namespace Dorsatec {
     		public List<object> cells = new List<object>();
 		}
 
-		private class GridCell : System.Windows.Forms.LinkLabel {
+		private class GridCell : System.Windows.Forms.Label {
 			public int col;
 			public GridRow parent;
 		}
@@ -1404,7 +1407,7 @@ namespace Dorsatec {
 			public GridRow parent;
 		}
 
-		private class HeaderCell : System.Windows.Forms.LinkLabel {
+		private class HeaderCell : System.Windows.Forms.Label {
 			public int col;
 		}
 		
