@@ -52,6 +52,20 @@ Action end";
         }
 
         [Fact]
+        public void CapturedRowsStayWhenTheClientStartsAgain()
+        {
+            using (Client c = Client.Run(App(Add1)))
+            {
+                Assert.Equal("1:A1:5", Rows(c, "Items"));
+            }
+            using (Client c = Client.Show())
+            {
+                Assert.Empty(c.Messages);
+                Assert.Equal("1:A1:5 2:A1:5", Rows(c, "Items"));
+            }
+        }
+
+        [Fact]
         public void FilesAddsUpdatesAndUpdatesOrAddsRowsOfALocalTable()
         {
             string actions = Add1 + Add2 + "Upd|Files|$0023Items|$00861|$0087Id|$00271;Qty;Q3;Qty\n"

@@ -1159,7 +1159,7 @@ namespace Dorsatec
                             }
                             string localName = tbl.fields[i - 2].localName;
                             string dataType = tbl.fields[i - 2].dataType;
-                            if (!values.Get("name").Equals(localName) || !values.Get("type").Equals(dataType))
+                            if (!values.Get("name").Equals(localName) || !values.Get("type").Equals(dataType, StringComparison.OrdinalIgnoreCase))
                                 return false;
                         }
                         i++;
