@@ -88,8 +88,8 @@ namespace Dorsatec
 
             switch (DorsatecUtils.asInteger("$0080", properties))
             {
-                case 1: TextAlign = HorizontalAlignment.Center;break;
-                case 2: TextAlign = HorizontalAlignment.Right; break;
+                case 1: TextAlign = HorizontalAlignment.Right; break;
+                case 2: TextAlign = HorizontalAlignment.Center; break;
                 default: TextAlign = HorizontalAlignment.Left; break;
             }
 
@@ -345,7 +345,7 @@ namespace Dorsatec
                 {
                     case InputType.Alpha:
                         if (!Char.IsControl(e.KeyChar) & !Char.IsLetter(e.KeyChar)) e.Handled = true;
-                        if (upperCase)
+                        if (upperCase && !e.Handled)
                         {
                             if (SelectionLength > 0) Text = Text.Remove(SelectionStart, SelectionLength);
                             Text = Text.Insert(SelectionStart, ("" + Char.ToUpper(e.KeyChar)));

@@ -25,7 +25,6 @@ namespace Dorsatec
 
         private JaltaRio.MainForm parent;
         private int showWhat = SHOW_NORMAL;
-        private bool isTransparent = false;
         private string value = "";
         private Bitmap backBmp = null;
         private bool transparent = false;
@@ -39,6 +38,7 @@ namespace Dorsatec
         public ActionOutput(JaltaRio.MainForm context)
         {
             this.parent = context;
+            this.SetStyle(ControlStyles.SupportsTransparentBackColor, true);
         }
 
 
@@ -99,6 +99,15 @@ namespace Dorsatec
 
         private void StartSystemViewer(string fn)
         {
+            // Mono's shell execute does not hand a document to a viewer, so on Unix the desktop's opener is started.
+            if (Environment.OSVersion.Platform == PlatformID.Unix)
+            {
+                System.Diagnostics.Process.Start("xdg-open", "\"" + fn + "\"");
+            }
+            else
+            {
+                System.Diagnostics.Process.Start(fn);
+            }
         }
 
         public int execute()
@@ -205,7 +214,7 @@ namespace Dorsatec
                 case 1:
                     if (showWhat == SHOW_IMAGE)
                     {
-                        if (this.isTransparent)
+                        if (this.transparent)
                         {
                             this.BackColor = Color.Transparent;
                         }

@@ -148,7 +148,7 @@ namespace Dorsatec
         {
             try
             {
-                BackGroundImage = new Bitmap(this.Width, this.Height);
+                BackGroundImage = new Bitmap(Math.Max(this.Width, 1), Math.Max(this.Height, 1));
                 GraphicsHandle = Graphics.FromImage(BackGroundImage);
                 GraphicsHandle.Clear(Color.White);
             }

@@ -58,6 +58,20 @@ namespace datalogic.datacapture
             timer.Enabled = true;
         }
 
+        // The handheld's keyboard wedge: the code and Enter are typed into the focused text box.
+        private static void Wedge(string code)
+        {
+            foreach (Form form in Application.OpenForms)
+            {
+                Control c = form;
+                while (c is ContainerControl && ((ContainerControl)c).ActiveControl != null) c = ((ContainerControl)c).ActiveControl;
+                if (!(c is TextBoxBase) || !c.Focused) continue;
+                System.Reflection.MethodInfo wndProc = c.GetType().GetMethod("WndProc", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
+                foreach (char ch in code + "\r") wndProc.Invoke(c, new object[] { Message.Create(c.Handle, 0x102, (IntPtr)ch, IntPtr.Zero) });
+                return;
+            }
+        }
+
         private void Poll()
         {
             if (busy) return;
@@ -90,6 +104,7 @@ namespace datalogic.datacapture
                     BarcodeDataAsText = line;
                     armed = false;
                     if (GoodReadEvent != null) GoodReadEvent(this);
+                    Wedge(line);
                 }
             }
             finally
