@@ -16,7 +16,7 @@ trap 'kill $server' EXIT
 [ -f "$out/settings.xml" ] || cat > "$out/settings.xml" <<SETTINGS
 <?xml version="1.0" encoding="utf-8"?>
 <Settings>
-  <Server>http://127.0.0.1:$port/</Server>
+  <Server>http://127.0.0.1:$port</Server>
   <ActivationKey>Demo</ActivationKey>
   <App>Demo</App>
 </Settings>

@@ -218,7 +218,7 @@ namespace Dorsatec
                 backgroundFile = parent.getFolder("Images") + backgroundFile;
 
             if (File.Exists(backgroundFile) == false)
-                backgroundFile = parent.getFolder("Images") + "\\background.jpg";
+                backgroundFile = parent.getFolder("Images") + "background.jpg";
 
             if (File.Exists(backgroundFile))
             {

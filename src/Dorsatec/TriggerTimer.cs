@@ -35,6 +35,7 @@ namespace Dorsatec
         public int activate(ActionSynce sub)
         {
             stop = false;
+            if (timer != null) timer.Dispose();
             timer = new System.Threading.Timer(new TimerCallback(timerMain_Tick), null, interval, Timeout.Infinite);
             return ActionFlow.CONTINUE;
         }

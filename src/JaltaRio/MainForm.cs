@@ -40,6 +40,7 @@ namespace JaltaRio
         private ActionOutput wifiOutput = null;
         private Timer statusTimer = new Timer();
         private Timer syncTimer = new Timer();
+        private int syncMinutes = 0;
         private bool dropClicks = false;
 
         public MainForm()
@@ -69,6 +70,8 @@ namespace JaltaRio
             RPNFunctionUtils.RegisterFunctions(environment);
             statusTimer.Interval = 5000;
             statusTimer.Tick += delegate { refreshStatusOutputs(); };
+            // Ticks each minute: the app may change SyncInterval while it runs.
+            syncTimer.Interval = 60000;
             syncTimer.Tick += delegate { backgroundSync(); };
             Application.AddMessageFilter(this);
         }
@@ -87,15 +90,19 @@ namespace JaltaRio
             DorsatecUtils.barcodeReader.init_reader();
             OpenDB();
 
-            SQLiteCommand cmd = new SQLiteCommand("SELECT count(*) FROM DorsaTecSystemTable WHERE rectype = 'A'", DBConnection);
-            if (Convert.ToInt32(cmd.ExecuteScalar()) == 0)
+            // Started once the window is up, as the app's flow may close it (ExitToOS, an upgrade).
+            BeginInvoke(new MethodInvoker(delegate
             {
-                executeDownloadApp(true);
-            }
-            else
-            {
-                startApp();
-            }
+                SQLiteCommand cmd = new SQLiteCommand("SELECT count(*) FROM DorsaTecSystemTable WHERE rectype = 'A'", DBConnection);
+                if (Convert.ToInt32(cmd.ExecuteScalar()) == 0)
+                {
+                    executeDownloadApp(true);
+                }
+                else
+                {
+                    startApp();
+                }
+            }));
         }
 
         private void startApp()
@@ -115,15 +122,24 @@ namespace JaltaRio
                 return;
             }
 
+            // The app's design size, kept by its sub-forms unless they name their own.
+            designWidth = 240;
+            designHeight = 320;
             activePanel = new AppPanel(this);
             pMain.Controls.Add(activePanel);
-            activePanel.init("", true);
-            syncTimer.Enabled = false;
-            if (DorsatecUtils.syncInterval > 0)
+            try
             {
-                syncTimer.Interval = DorsatecUtils.syncInterval * 60000;
-                syncTimer.Enabled = true;
+                activePanel.init("", true);
             }
+            catch (Exception e)
+            {
+                // A faulty app must not stop the client: the start menu can download it again.
+                reportError("Can not start the app", e.Message);
+                logout();
+                return;
+            }
+            syncMinutes = 0;
+            syncTimer.Enabled = activePanel != null;
         }
 
         private void exitMenu()
@@ -243,8 +259,8 @@ namespace JaltaRio
 
         public void initScreen(List<string> rap)
         {
-            designWidth = Convert.ToInt32(appProperty(rap, "ScreenWidth", "240"));
-            designHeight = Convert.ToInt32(appProperty(rap, "ScreenHeight", "320"));
+            designWidth = Convert.ToInt32(appProperty(rap, "ScreenWidth", designWidth.ToString()));
+            designHeight = Convert.ToInt32(appProperty(rap, "ScreenHeight", designHeight.ToString()));
         }
 
         public void initCDS(List<string> rap)
@@ -449,10 +465,12 @@ namespace JaltaRio
 
         private void backgroundSync()
         {
-            if (activePanel == null || DorsatecUtils.syncRunning)
+            syncMinutes++;
+            if (activePanel == null || DorsatecUtils.syncRunning || DorsatecUtils.syncInterval <= 0 || syncMinutes < DorsatecUtils.syncInterval)
             {
                 return;
             }
+            syncMinutes = 0;
             for (int i = 0; i < activePanel.triggers.Count; i++)
             {
                 TriggerSync trigger = activePanel.triggers[i] as TriggerSync;
