@@ -145,6 +145,7 @@ namespace JaltaRio.Tests
         public void Dispose()
         {
             watcher.Stop();
+            DorsatecUtils.barcodeReader.disable_reader();
             if (!Form.IsDisposed)
             {
                 Form.logout();
@@ -174,7 +175,7 @@ namespace JaltaRio.Tests
             }
         }
 
-        public Server(bool shippedData = false)
+        public Server(bool shippedData = false, string arguments = "")
         {
             Data = Path.Combine(Path.GetTempPath(), "jaltario-server-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(Data);
@@ -186,7 +187,7 @@ namespace JaltaRio.Tests
             l.Start();
             Port = ((IPEndPoint)l.LocalEndpoint).Port;
             l.Stop();
-            ProcessStartInfo psi = new ProcessStartInfo("python3", Root + "stubs/server/server.py --port " + Port + " --data " + Data);
+            ProcessStartInfo psi = new ProcessStartInfo("python3", Root + "stubs/server/server.py --port " + Port + " --data " + Data + " " + arguments);
             psi.UseShellExecute = false;
             process = Process.Start(psi);
             for (int i = 0; i < 100; i++)

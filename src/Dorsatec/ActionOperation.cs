@@ -861,7 +861,7 @@ namespace Dorsatec {
                 }
             } else {
                 JaltaRio.CDSServer cds = new JaltaRio.CDSServer();
-                string jsonResult = cds.execute(appPanel, "Operation", name, "", Convert.ToString(actionTable.cdsId), "", actionTable.findFieldByDisplayName(columnName).cdsId, oldType, null, false, "", false, "", actionTable.useIntegrationServer);
+                string jsonResult = cds.execute(appPanel, "Operation", name, "", Convert.ToString(actionTable.cdsId), "", columnName.Equals("") ? "" : actionTable.findFieldByDisplayName(columnName).cdsId, oldType, null, false, "", false, "", actionTable.useIntegrationServer);
                 JObject jObj = JObject.Parse(jsonResult);
                 if((bool) jObj["Error"]) {
                     throw new Exception((string) jObj["Message"]);

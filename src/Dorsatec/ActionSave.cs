@@ -341,7 +341,7 @@ namespace Dorsatec
             {
                 throw new Exception((String)result["error"]);
             }
-            else if (result["newid2"] != null)
+            else if (result["newid"] != null)
             {
                 newid = (String)result["newid"];
             }

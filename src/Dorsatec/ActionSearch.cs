@@ -734,7 +734,7 @@ namespace Dorsatec
 					record.recId = Convert.ToInt32((string)((JObject)columns[0])["DataValue"]);
 					for (int j = 1; j < columns.Count; j++)
 					{
-						record.fields[j] = (string)((JObject)columns[j])["DataValue"];
+						record.fields[j - 1] = (string)((JObject)columns[j])["DataValue"];
 					}
 					memoryDataset.addRecord(record);
 				}

@@ -403,7 +403,7 @@ namespace Dorsatec {
 				parent.reportError("Error in action " +getName(), ex.Message);
 			}
 			sortCol = -1;
-            sortTable(getSortColumn(), false);
+            sortTable(getSortColumn(), getSortDesc());
             initGrid();
 			
 			appPanel.goToNextAction();

@@ -756,14 +756,28 @@ namespace Dorsatec
                     st = st.Replace(var, "");
                     string fieldName = var.Substring(2, var.Length - 1 - 2);
                     int p = findFieldIndex(fieldName, fields);
-                    s = s.Replace(var, "[@" + fields[p].displayName + "]");
+                    if (p != -1)
+                    {
+                        s = s.Replace(var, "[@" + fields[p].displayName + "]");
+                    }
+                    else
+                    {
+                        parent.reportError("Error in action " + a.getName() + "\nCan not find column " + fieldName, "");
+                    }
                 }
                 else if (var.StartsWith("[?"))
                 {
                     st = st.Replace(var, "");
-                    string fieldName = var.Substring(2, var.Length - 1 - 2);
-                    int p = findFieldIndex(parent.activePanel.getActionValue(fieldName), fields);
-                    s = s.Replace(var, "[@" + fields[p].displayName + "]");
+                    string fieldName = parent.activePanel.getActionValue(var.Substring(2, var.Length - 1 - 2));
+                    int p = findFieldIndex(fieldName, fields);
+                    if (p != -1)
+                    {
+                        s = s.Replace(var, "[@" + fields[p].displayName + "]");
+                    }
+                    else
+                    {
+                        parent.reportError("Error in action " + a.getName() + "\nCan not find column " + fieldName, "");
+                    }
                 }
                 else
                 {

@@ -387,7 +387,11 @@ namespace Dorsatec
                         //1 - import file - sincroniza uma tabela do server para o cliente
                         if (tbl.tableType == RapTable.TABLE_TYPE_IMPORT_FILE && tables[i].sync)
                         {
-                            DorsatecUtils.downloadTable(parent, appPanel, syncServer, tbl);
+                            string error = DorsatecUtils.downloadTable(parent, appPanel, syncServer, tbl);
+                            if (!error.Equals(""))
+                            {
+                                throw new Exception(error);
+                            }
                         }
                     }
                 }

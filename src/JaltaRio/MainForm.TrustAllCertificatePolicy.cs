@@ -1,11 +1,11 @@
 /*
  * Supplies an ICertificatePolicy whose one callback ignores the service point, certificate and
- * request and decides on the problem code alone.
+ * request and accepts every certificate, so that servers with their own certificates are reached.
  */
 namespace JaltaRio
 {
 	/// <summary>
-	/// Certificate policy that accepts only certificates without validation problems.
+	/// Certificate policy that accepts every certificate, whatever its validation problem.
 	/// </summary>
 
 	public class TrustAllCertificatePolicy : System.Net.ICertificatePolicy
@@ -14,7 +14,7 @@ namespace JaltaRio
 		public bool CheckValidationResult(System.Net.ServicePoint sp, System.Security.Cryptography.X509Certificates.X509Certificate cert, 
 			System.Net.WebRequest req, int problem)
 		{
-			return problem == 0;
+			return true;
 		}
 	}
 }

@@ -452,9 +452,13 @@ namespace JaltaRio
 
         public void ClearMouseClickQueue()
         {
-            // Taps queued before this call are dropped until the posted reset is reached.
-            dropClicks = true;
-            BeginInvoke(new MethodInvoker(delegate { dropClicks = false; }));
+            // Taps queued before this call are dropped until the posted reset is reached. A flow
+            // that closed the window (a client update) has no queue left.
+            if (IsHandleCreated)
+            {
+                dropClicks = true;
+                BeginInvoke(new MethodInvoker(delegate { dropClicks = false; }));
+            }
         }
 
         public bool PreFilterMessage(ref Message m)

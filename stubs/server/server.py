@@ -31,7 +31,8 @@ Data folder (DATADIR):
     cds.sqlite                  (made) data-service tables: one table per table id, a column per
                                 field id, plus "id" INTEGER PRIMARY KEY; made on the first save
     state.json                  (made) per appid+app the app files' fingerprint at its last
-                                getapp, per appid+file the import-table checksum the client holds
+                                getapp, per appid+file the import-table checksum the client holds,
+                                per appid the last "msg" a sync command carried (Net Server Message)
 
 Sync commands (field "cmd"):
     ping      -> {"ok":"1"}
@@ -828,6 +829,8 @@ class Handler(BaseHTTPRequestHandler):
                 reply = {"error": "", "Object": json.dumps(result)}
             else:
                 cmd = req.get("cmd", "")
+                if "msg" in req:
+                    state_set("msg", str(req.get("appid", "")), str(req["msg"]))
                 self.note = str(cmd) + " " + str(req.get("type") or req.get("filename") or req.get("app") or "")
                 if cmd not in COMMANDS:
                     raise ServerError("Unknown command " + str(cmd))
