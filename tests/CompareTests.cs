@@ -61,11 +61,11 @@ namespace JaltaRio.Tests
         }
 
         [Theory]
-        [InlineData("$00481|$0049=>|$00461|$00531", "Error in action Cmp\nUnknown numeric operator =>: ", "F")]
-        [InlineData("$00501|$0051~|$0046a|$0053a", "Error in action Cmp\nUnknown text operator ~: ", "F")]
-        [InlineData("$01671|$01681 + 1", "Error in action Cmp: Specified cast is not valid.", "Cmp")]
-        [InlineData("$01671|$01681 + 1|$02530|$0241Err", "Error in action Cmp: Specified cast is not valid.", "Err")]
-        [InlineData("$01671|$0168CHECK([Q] < 5, 'Too many') = ''", "Error in action Cmp: Too many", "Cmp")]
+        [InlineData("$00481|$0049=>|$00461|$00531", "Error: Error in action Cmp\nUnknown numeric operator =>", "F")]
+        [InlineData("$00501|$0051~|$0046a|$0053a", "Error: Error in action Cmp\nUnknown text operator ~", "F")]
+        [InlineData("$01671|$01681 + 1", "Error: Error in action Cmp\nSpecified cast is not valid.", "Cmp")]
+        [InlineData("$01671|$01681 + 1|$02530|$0241Err", "Error: Error in action Cmp\nSpecified cast is not valid.", "Err")]
+        [InlineData("$01671|$0168CHECK([Q] < 5, 'Too many') = ''", "Error: Error in action Cmp\nToo many", "Cmp")]
         public void ErrorIsReportedAsAnErrorOfTheAction(string props, string message, string stop)
         {
             using (Client c = Client.Run(App(props)))

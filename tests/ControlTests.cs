@@ -40,6 +40,18 @@ namespace JaltaRio.Tests
             return Math.Abs(p.R - want.R) + Math.Abs(p.G - want.G) + Math.Abs(p.B - want.B) < 60;
         }
 
+        /// <summary>The colour the display shows at a point of a control, as painted so far.</summary>
+        public static bool Seen(Color want, Control c, int x, int y)
+        {
+            Color p;
+            using (Bitmap b = new Bitmap(1, 1))
+            {
+                using (Graphics g = Graphics.FromImage(b)) g.CopyFromScreen(c.PointToScreen(new Point(x, y)), Point.Empty, new Size(1, 1));
+                p = b.GetPixel(0, 0);
+            }
+            return Math.Abs(p.R - want.R) + Math.Abs(p.G - want.G) + Math.Abs(p.B - want.B) < 60;
+        }
+
         /// <summary>Where the dark (text) pixels lie: "left", "center", "right" or "" (none).</summary>
         public static string Side(Control c)
         {
@@ -81,14 +93,13 @@ namespace JaltaRio.Tests
             using (Client c = Client.Run(App("Main|Newscreen|$0128ctl-blue.png\nTitle|Label|$000210|$00071|$00802|$0018Hello|$0128ctl-red.png" + Box +
                 "\nPlain|Label|$000240|$0005" + Look.Green + "|$0018Plain" + Box + "\nGlass|Label|$000270|$0005" + Look.Green + "|$01271|$0018Glass" + Box + "\nWait|Holde")))
             {
-                c.Panel.activeScreen.Refresh();
                 ActionText title = c.Action<ActionText>("Title");
                 Assert.Equal("Hello", title.Text);
                 Assert.Equal("center", Look.Side(title));
                 Assert.True(Look.Is(Color.Red, title, 15, 10));
                 Assert.Equal("left", Look.Side(c.Action<ActionText>("Plain")));
                 Assert.True(Look.Is(Color.Lime, c.Action<ActionText>("Plain"), 1, 1));
-                Assert.True(Look.Is(Color.Blue, c.Action<ActionText>("Glass"), 1, 1));
+                Assert.True(Look.Seen(Color.Blue, c.Action<ActionText>("Glass"), 1, 1));
                 Assert.Empty(c.Messages);
             }
         }
@@ -131,14 +142,20 @@ namespace JaltaRio.Tests
         {
             Look.Image("ctl-wide.png", Color.Red, 16, 8);
             string box = "|$000110|$000460|$000360|$000610|$01411|$0020P";
-            using (Client c = Client.Run(App("Main|Newscreen|$00061\nPic|OutBox|$000210" + box +
-                "\nFit|OutBox|$0002100|$02391|$01271|$0005" + Look.Green + box + "\nWait|Holde", "P=ctl-wide.png")))
+            using (Client c = Client.Run(App("Main|Newscreen|$00061\nPic|OutBox|$000210" + box + "\nShow|Button|$0002200|$0019Fit" + Box +
+                "\nWait|Holde\nFit|OutBox|$0002100|$02391|$01271|$0005" + Look.Green + box + "\nEnd|Holde", "P=ctl-wide.png")))
             {
                 Assert.Empty(c.Messages);
                 Assert.Equal("Wait", DorsatecUtils.lastStop);
                 Assert.True(Look.Is(Color.Red, c.Action<ActionOutput>("Pic"), 30, 30));
-                // Kept in aspect the picture fills the middle; above it the screen shows through, not the box's green.
+                // Run on the screen already shown, the picture is painted when the action runs.
                 ActionOutput fit = c.Action<ActionOutput>("Fit");
+                Assert.True(Look.Seen(Color.White, fit, 30, 30));
+                Ui.Tap(c.Action<ActionButton>("Show"));
+                c.Pump(100);
+                Assert.Equal("End", DorsatecUtils.lastStop);
+                Assert.True(Look.Seen(Color.Red, fit, 30, 30));
+                // Kept in aspect the picture fills the middle; above it the screen shows through, not the box's green.
                 Assert.True(Look.Is(Color.Red, fit, 30, 30));
                 Assert.True(Look.Is(Color.White, fit, 30, 3));
             }
@@ -189,6 +206,7 @@ namespace JaltaRio.Tests
                 Assert.InRange(dark, body * percent / 100 - 3, body * percent / 100 + 1);
                 int w = (wifi.Width - 1) / 5;
                 Assert.Equal(bars, Enumerable.Range(0, 5).Count(z => wifi.GetPixel(z * w + w / 2, wifi.Height - 3).GetBrightness() < 0.4));
+                Assert.Empty(c.Messages);
             }
         }
 
@@ -222,6 +240,7 @@ namespace JaltaRio.Tests
         [InlineData("$00162|$00171", "xxabcy\r", "abc", "Good")]            // strip from the start and the end
         [InlineData("$00101|$00131", "1a2\r", "12", "Good")]                // numbers only
         [InlineData("$00101|$00131", "\r", "", "Bad")]                      // something must be entered
+        [InlineData("$00131", "\rFGH\r", "FGH", "Good")]                  // the refused Enter's line break is not kept
         [InlineData("$00111", "ab1c\r", "abc", "Good")]                     // letters only
         [InlineData("$01911", "ab1\r", "AB1", "Good")]                      // upper case
         [InlineData("$01911|$00111", "ab1\r", "AB", "Good")]
@@ -274,7 +293,7 @@ namespace JaltaRio.Tests
                 "\nWait|Holde\nDone|OutBox|$0002100|$0020Qty" + Box + "\nEnd|Holde", "Next=Done")))
             {
                 Ui.Tap(c.Action<ActionButton>("Save"));
-                Assert.Equal(new[] { "Validation errors\nInsert something: " }, c.Messages);
+                Assert.Equal(new[] { "Warning: Validation errors\nInsert something" }, c.Messages);
                 Assert.Equal("Type a quantity", c.Action<ActionText>("Msg").Text);
                 Assert.Equal("Qty", DorsatecUtils.lastStop);
 

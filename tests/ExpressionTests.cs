@@ -89,7 +89,7 @@ namespace JaltaRio.Tests
             using (Client c = Client.Run(App(expression)))
             {
                 string m = Assert.Single(c.Messages);
-                Assert.StartsWith("Error in action Calc: ", m);
+                Assert.StartsWith("Error: Error in action Calc\n", m);
                 Assert.Contains(problem, m);
                 Assert.Equal("Calc", DorsatecUtils.lastStop);
                 Assert.Equal("", c.Value("V"));
@@ -133,7 +133,7 @@ namespace JaltaRio.Tests
         {
             using (Client c = Client.Run("Action begin\nS1|Mathematical|$00371|$0031x|$0029Global1\nEnd|Holde\nAction end"))
             {
-                Assert.Equal(new[] { "Can not find action Global1: " }, c.Messages);
+                Assert.Equal(new[] { "Error: Can not find action Global1" }, c.Messages);
                 Assert.Equal("End", DorsatecUtils.lastStop);
             }
         }

@@ -61,7 +61,7 @@ namespace JaltaRio.Tests
         [Theory]
         [InlineData("Far", "Second", "")]
         [InlineData("Where|$01621", "Second", "")]
-        [InlineData("Nowhere", "DefaultScreen", "Can not go to action Nowhere: ")]   // reported, then back to the first action
+        [InlineData("Nowhere", "DefaultScreen", "Error: Can not go to action Nowhere")]   // reported, then back to the first action
         public void GotodJumpsToAnActionOrTheActionAValueNames(string target, string screen, string message)
         {
             using (Client c = Client.Run(App("Go|Button|$000240|$0018Go|$0019Jump" + Box + "\nWait|Holde\nJump|Gotod|" + target +

@@ -83,8 +83,8 @@ namespace JaltaRio.Tests
         }
 
         [Theory]
-        [InlineData("", "Error in action Op: Unknown operator >^< for math operation.", "Op", "")]
-        [InlineData("|$02530|$0241Err", "Error in action Op: Unknown operator >^< for math operation.", "Stop", "failed")]
+        [InlineData("", "Error: Error in action Op\nUnknown operator >^< for math operation.", "Op", "")]
+        [InlineData("|$02530|$0241Err", "Error: Error in action Op\nUnknown operator >^< for math operation.", "Stop", "failed")]
         [InlineData("|$02171", null, "Op", "")]
         public void ErrorIsReportedThenStopsOrJumps(string flags, string message, string stop, string w)
         {

@@ -92,7 +92,7 @@ Action end";
             {
                 Assert.Equal("Err", DorsatecUtils.lastStop);
                 Assert.Contains(message, string.Join("\n", c.Messages));
-                Assert.StartsWith("Error in action Print: ", c.Messages[c.Messages.Count - 1]);
+                Assert.StartsWith("Error: Error in action Print\n", c.Messages[c.Messages.Count - 1]);
             }
         }
     }

@@ -213,7 +213,7 @@ Action end";
                 Assert.Contains("no such table: Imp", DorsatecUtils.lastError);
                 Assert.True(c.Form.tableExists("Imp"));
                 Assert.Equal(1, c.Messages.Count);
-                Assert.StartsWith("Error in action Bad: ", c.Messages[0]);
+                Assert.StartsWith("Error: Error in action Bad\n", c.Messages[0]);
                 Assert.Contains("no such table", c.Messages[0]);
             }
         }
@@ -227,7 +227,7 @@ Action end";
                 .Replace("NewApi=1", "NewApi=" + newApi).Replace("Toserver begin\n", "Toserver begin\nSrv|x|$0126T8|$0027Code;Code;1;x\n");
             using (Client c = Client.Run(app))
             {
-                Assert.Equal(new[] { "Error in action Find: Cannot find search field Nope" }, c.Messages);
+                Assert.Equal(new[] { "Error: Error in action Find\nCannot find search field Nope" }, c.Messages);
                 Assert.Equal("Cannot find search field Nope", DorsatecUtils.lastError);
             }
         }

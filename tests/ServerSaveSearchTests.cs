@@ -1,6 +1,8 @@
 using System;
 using System.Data.SQLite;
 using System.IO;
+using System.Linq;
+using System.Windows.Forms;
 using Dorsatec;
 using Xunit;
 
@@ -100,12 +102,27 @@ namespace JaltaRio.Tests
             }
         }
 
+        [Fact]
+        public void FilesUpdatesEveryRowThatAServerMultiSearchFound()
+        {
+            string actions = Adds + "Find|Search|$0071Stock|$01101|$0109Equal|$0076Code|$0073A1|$0077Upd|$0078Done|$00271;Code;;Code;1;Qty;;Qty\n"
+                + "Upd|Files|$0023Stock|$00861|$0087Find.Row Number|$00271;Qty;Q2;Qty";
+            using (Server s = new Server())
+            using (Client c = Start(s, App("1", actions)))
+            {
+                Assert.Empty(c.Messages);
+                Assert.Equal("1:A1:7 2:B2:7 3:A1:7", Stored(s));
+            }
+        }
+
         [Theory]
         [InlineData("1", "Between|$0076Qty|$00736|$010613", "B2A1")]
         [InlineData("0", "Between|$0076Qty|$00736;13", "B2A1")]
         [InlineData("1", "x|$01141|$0076Code|$0116[@Code] <> '[C2]'", "A1A1")]
         [InlineData("0", "x|$01141|$0076Code|$0116[@Code] <> '[C2]'", "A1A1")]
         [InlineData("0", "Equal|$0076Code|$0073Z", "")]
+        [InlineData("1", "x|$01141|$0076Code|$0116[@Code] = '[C1]' AND [@Qty] < 10", "A1")]              // numbers compare as numbers
+        [InlineData("1", "x|$01141|$0076Code|$0116SELECT * FROM T7 WHERE [@Qty] > 4 ORDER BY [@Qty] DESC", "A1B2A1")]
         public void MultiSearchOnTheServerFindsRowsThatGotodLoopsOver(string api, string how, string codes)
         {
             string actions = Adds + "Find|Search|$0071Stock|$01101|$0109" + how + "|$0077Acc|$0078Done|$00271;Code;;Code;1;Qty;;Qty\n"
@@ -120,15 +137,18 @@ namespace JaltaRio.Tests
         }
 
         [Fact]
-        public void FileViewOverAServerTableSortsDescendingWhenAsked()
+        public void FileViewOverAServerTableSortsNumbersDescendingWhenAskedAndByHeader()
         {
             string col = "\v0\v\v\v0\v0\v0\v20\v16777215\v8\v0\vLeft\v0\v\v\v1";
             string grid = "Grid|FileView|$00040240|$00030200|$010320|$01021|$00580005|$0067Stock|$0153Qty|$01541|$0105100\vCode" + col
                 + "\v100\vQty" + col + "|$0088Code;Qty|$0069Code;Qty|$01740\u00010";
             using (Server s = new Server())
-            using (Client c = Start(s, App("1", Add1 + Add2 + grid)))
+            using (Client c = Start(s, App("1", Adds + grid)))
             {
-                Assert.Equal(new[] { "B2,7", "A1,5" }, TableTests.Shown(c.Action<ActionTable>("Grid")));
+                ActionTable table = c.Action<ActionTable>("Grid");
+                Assert.Equal(new[] { "A1,12", "B2,7", "A1,5" }, TableTests.Shown(table));
+                Ui.Tap(((Panel)TableTests.Field(table, "header")).Controls.OfType<Label>().Single(h => h.Text == "Qty"));
+                Assert.Equal(new[] { "A1,5", "B2,7", "A1,12" }, TableTests.Shown(table));
                 Assert.Empty(c.Messages);
             }
         }
@@ -151,11 +171,11 @@ namespace JaltaRio.Tests
         }
 
         [Theory]
-        [InlineData("1", "Upd|Files|$0023Stock|$00861|$0087Id|$00271;Qty;Q3;Qty", "Error in action Upd: Row 1 not found in table T7")]
-        [InlineData("0", "Upd|Files|$0023Stock|$00861|$0087Id|$00271;Qty;Q3;Qty", "Error in action Upd: Row 1 not found in table T7")]
-        [InlineData("1", Add1 + "Find|Search|$0071Stock|$01131|$0115Bogus = 1|$0077Done|$00271;Code;;Code", "Error in action Find: no such column: Bogus")]
-        [InlineData("0", Add1 + "Sum|Mathematical|$02697|$0100Sum|$0093Stock|$0104Code|$0105Out", "Error in action Sum: Column F1 holds values that are not numbers")]
-        [InlineData("1", "Grid|FileView|$0067Bad|$0105100\vCode\v0\v\v\v0\v0\v0\v20\v0\v8\v0\vLeft\v0\v\v\v1|$0088Code|$0069Code", "Error in action Grid\nBad table id '': ")]
+        [InlineData("1", "Upd|Files|$0023Stock|$00861|$0087Id|$00271;Qty;Q3;Qty", "Error: Error in action Upd\nRow 1 not found in table T7")]
+        [InlineData("0", "Upd|Files|$0023Stock|$00861|$0087Id|$00271;Qty;Q3;Qty", "Error: Error in action Upd\nRow 1 not found in table T7")]
+        [InlineData("1", Add1 + "Find|Search|$0071Stock|$01131|$0115Bogus = 1|$0077Done|$00271;Code;;Code", "Error: Error in action Find\nno such column: Bogus")]
+        [InlineData("0", Add1 + "Sum|Mathematical|$02697|$0100Sum|$0093Stock|$0104Code|$0105Out", "Error: Error in action Sum\nColumn F1 holds values that are not numbers")]
+        [InlineData("1", "Grid|FileView|$0067Bad|$0105100\vCode\v0\v\v\v0\v0\v0\v20\v0\v8\v0\vLeft\v0\v\v\v1|$0088Code|$0069Code", "Error: Error in action Grid\nBad table id ''")]
         public void ServerErrorIsShownToTheUser(string api, string actions, string message)
         {
             using (Server s = new Server())
@@ -174,7 +194,7 @@ namespace JaltaRio.Tests
             using (Server s = new Server())
             using (Client c = Start(s, App("1", actions).Replace("Id=1", "Which=Nope")))
             {
-                Assert.Equal("Error in action Scr\nCan not find column Nope: ", c.Messages[0]);
+                Assert.Equal("Error: Error in action Scr\nCan not find column Nope", c.Messages[0]);
             }
         }
     }

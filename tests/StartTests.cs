@@ -163,7 +163,7 @@ Action end";
             {
                 Assert.Null(c.Form.activePanel);
                 Assert.Empty(c.Form.pMain.Controls);
-                Assert.Equal(new[] { "The app has expired: Expiry date " + yesterday }, c.Messages);
+                Assert.Equal(new[] { "Error: The app has expired\nExpiry date " + yesterday }, c.Messages);
                 // Start does not get past it either.
                 Menu(c, "Start");
                 Assert.Null(c.Form.activePanel);
@@ -172,8 +172,8 @@ Action end";
         }
 
         [Theory]
-        [InlineData(null, "Can not download the app: ")]
-        [InlineData("Action begin\nTitle|Label|$0006big\nAction end", "Can not start the app: ")]
+        [InlineData(null, "Error: Can not download the app")]
+        [InlineData("Action begin\nTitle|Label|$0006big\nAction end", "Error: Can not start the app")]
         public void StartThatFailsSaysWhyAndLeavesTheStartMenu(string app, string message)
         {
             if (app == null) Client.Prepare("http://127.0.0.1:9/");

@@ -82,16 +82,17 @@ namespace JaltaRio.Tests
         }
 
         [Theory]
-        [InlineData("$02621|$0260none", "Error in action Sync: Unknown script none")]
-        [InlineData("$0002Products.csv;1;0;0", "Error in action Sync: Unknown table Products.csv")]
-        public void SyncShowsTheServerError(string props, string message)
+        [InlineData("$02621|$0260none", "Error: Error in action Sync\nUnknown script none", "Go")]
+        [InlineData("$0002Products.csv;1;0;0", "Error: Error in action Sync\nUnknown table Products.csv", "Go")]
+        [InlineData("$0002Products.csv;1;0;0|$02530|$0078Err", "Error: Error in action Sync\nUnknown table Products.csv", "Err")]
+        public void SyncShowsTheServerErrorThenStopsOrGoesToTheErrorAction(string props, string message, string stop)
         {
             using (Server s = new Server())
-            using (Client c = Client.Run(App("Sync|Synchronization|$0156Net server|" + props, "Sync;1;0;0"), s.Url))
+            using (Client c = Client.Run(App("Sync|Synchronization|$0156Net server|" + props, "Sync;1;0;0").Replace("Action end", "Err|Holde\nAction end"), s.Url))
             {
                 c.Action<ActionButton>("Open").button_Click(null, null);
                 Assert.Equal(new[] { message }, c.Messages);
-                Assert.Equal("Go", DorsatecUtils.lastStop);
+                Assert.Equal(stop, DorsatecUtils.lastStop);
                 Assert.Equal(ConnectionState.Open, c.Form.DBConnection.State);
             }
         }
@@ -185,14 +186,14 @@ namespace JaltaRio.Tests
         [Theory]
         [InlineData(true)]
         [InlineData(false)]
-        public void CheckVersionGoesOnWhenNothingIsNewer(bool serverUp)
+        public void CheckVersionGoesOnWhenNothingIsNewerOrTheServerFails(bool serverUp)
         {
             using (Server s = new Server())
             using (Client c = Client.Run(App("Check|CheckVersion", "Check;1;0;0").Replace("Idle|Holde\n", ""), serverUp ? s.Url : "http://127.0.0.1:9/"))
             {
-                Assert.Equal(serverUp ? "Done" : "Go", DorsatecUtils.lastStop);
+                Assert.Equal("Done", DorsatecUtils.lastStop);
                 Assert.Equal(serverUp ? 0 : 1, c.Messages.Count);
-                if (!serverUp) Assert.StartsWith("Error in check version: ", c.Messages[0]);
+                if (!serverUp) Assert.StartsWith("Error: Error in check version\n", c.Messages[0]);
             }
         }
 

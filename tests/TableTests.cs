@@ -77,7 +77,7 @@ Action end";
 
         internal static List<Panel> Rows(ActionTable t)
         {
-            return ((IList)Field(t, "rows")).Cast<Panel>().Where(r => r.Visible && r.Parent != null).ToList();
+            return ((IList)Field(t, "rows")).Cast<Panel>().Where(r => r.Visible).ToList();
         }
 
         /// <summary>The rows the user sees, each as its cells' texts.</summary>
@@ -134,9 +134,11 @@ Action end";
                 Assert.Equal("C", c.Value("Grid.Code"));
 
                 PictureBox trash = Rows(grid)[0].Controls.OfType<PictureBox>().First();
-                Assert.NotNull(trash.Image);
+                Assert.True(Look.Is(Color.LightGray, trash, trash.Width / 2, trash.Height / 2));
                 Tap(trash);
                 Assert.Equal(new[] { "B,10", "A,9" }, Shown(grid));
+                Tap(qty);
+                Assert.Equal(new[] { "A,9", "B,10" }, Shown(grid));
                 Assert.Equal(0, Sql(c, "SELECT count(*) FROM Items WHERE Code = 'C'"));
                 Assert.Equal(2, Sql(c, "SELECT count(*) FROM Items"));
                 Assert.Empty(c.Messages);
@@ -144,9 +146,9 @@ Action end";
         }
 
         [Fact]
-        public void PagerPagesWithFooterAndKeysAndKeepsTheSelectedRowsValue()
+        public void PagerPagesWithFooterAndKeysKeepsTheSelectedRowsValueAndDeletesOnItsPage()
         {
-            using (Client c = Start(App("Items", Cols + "|$01791|$00580002"), 3))
+            using (Client c = Start(App("Items", Cols + "|$01791|$00580002|$00621"), 3))
             {
                 ActionTable grid = c.Action<ActionTable>("Grid");
                 Control[] footer = ((Panel)Field(grid, "footer")).Controls.Cast<Control>().ToArray();
@@ -172,6 +174,12 @@ Action end";
                 Assert.Equal(new[] { "C,100", "A,9" }, Shown(grid));
                 Assert.Equal(1, Highlighted(grid));
                 Assert.Equal("A", c.Value("Grid.Code"));
+
+                Tap(footer[3]);
+                Tap(Rows(grid)[0].Controls.OfType<PictureBox>().First());
+                Assert.Equal(new[] { "C,100", "A,9" }, Shown(grid));
+                Assert.Equal("1 / 1", footer[2].Text);
+                Assert.Equal(0, Sql(c, "SELECT count(*) FROM Items WHERE Code = 'B'"));
                 Assert.Empty(c.Messages);
             }
         }

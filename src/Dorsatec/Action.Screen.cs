@@ -4,8 +4,8 @@
  * from DorsatecUtils.screens when one matches, and returns STOP. Otherwise it makes this panel the
  * visible screen of the current AppPanel and returns NEXT. Painting stretches a background image
  * over the panel, and PaintTransparentBackground lets child controls draw the part of that image
- * behind them. The path resolved in OnPaint is shared through backgroundFile, so child drawing
- * depends on an earlier paint.
+ * behind them. The path is resolved in OnPaint, or by the first child that draws before it, and
+ * shared through backgroundFile.
  */
 using System;
 using System.Collections.Generic;
@@ -34,7 +34,7 @@ namespace Dorsatec
 		private string rapFile ;
         /// <summary>
         /// Holds the full path resolved during the last OnPaint. PaintTransparentBackground reuses
-        /// it and draws nothing while it is empty.
+        /// it, and resolves it while it is empty.
         /// </summary>
         private string backgroundFile = "" ;
 
@@ -204,7 +204,7 @@ namespace Dorsatec
 
         ////// Paint Background and controls
 
-        protected override void OnPaint(PaintEventArgs e)
+        private void resolveBackgroundFile()
         {
             // The image name is the named action's value if that option is on, otherwise the
             // static image name. Either name is prefixed with the Images folder, and a missing
@@ -219,6 +219,11 @@ namespace Dorsatec
 
             if (File.Exists(backgroundFile) == false)
                 backgroundFile = parent.getFolder("Images") + "background.jpg";
+        }
+
+        protected override void OnPaint(PaintEventArgs e)
+        {
+            resolveBackgroundFile();
 
             if (File.Exists(backgroundFile))
             {
@@ -247,7 +252,7 @@ namespace Dorsatec
 		public virtual bool PaintTransparentBackground(PaintEventArgs e, Point location)
         {	
 			if (backgroundFile.Equals(""))
-				return false ;
+				resolveBackgroundFile() ;
 				
             // try image
             if (File.Exists(backgroundFile))

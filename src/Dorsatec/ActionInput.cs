@@ -299,7 +299,7 @@ namespace Dorsatec
         private void ActionInput_KeyPress(object sender, KeyPressEventArgs e)
         {
 
-            if (Text.Equals("\r\n"))
+            if (Text.Equals(Environment.NewLine))
                 Text = "";
 
             if (e.KeyChar == (char)Keys.Enter)

@@ -129,8 +129,9 @@ namespace Dorsatec
                 }
                 String realValue = this.appPanel.getActionValue(this.value);
                 backBmp = DorsatecUtils.LoadImage(this.parent, realValue);
+                this.Invalidate();
             }
-            else
+            else if (this.showWhat == SHOW_NORMAL)
             {
                 if (this.value.Equals("Client ID"))
                 {

@@ -146,6 +146,10 @@ namespace Dorsatec
                         if (fields[i].enabled)
                         {
                             goon = true;
+                            if (multiSearchAction != null)
+                            {
+                                break;
+                            }
                             multiSearchAction = appPanel.findAction(fields[i].actionName);
                             if (multiSearchAction != null && multiSearchAction.isMultiSearch())
                             {

@@ -46,6 +46,7 @@ namespace Dorsatec
         public int execute()
         {
             int res = ActionFlow.NEXT;
+            int index = appPanel.activeActionIndex;
 
             for (int i = 0; i < triggersProps.Count; i++)
             {
@@ -67,7 +68,8 @@ namespace Dorsatec
                 }
             }
 
-            return res;
+            // A trigger that went to another action (a failed sync's error action) goes on from there.
+            return res == ActionFlow.NEXT && appPanel.activeActionIndex != index ? ActionFlow.CONTINUE : res;
         }
 
         public string getName()

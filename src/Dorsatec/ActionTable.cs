@@ -1290,11 +1290,12 @@ namespace Dorsatec {
 				DeleteCell cell = (DeleteCell)sender;
 				selectedId = cell.parent.rowId;
 				selectedRow = cell.parent.rowNumber;
-				grid.Controls.Remove(cell.parent);
 
 				RapTable tbl = appPanel.tableByName(tableName);
 				SQLiteCommand sql = new SQLiteCommand("DELETE FROM " + DorsatecUtils.getTableName(tbl, appPanel) + " WHERE ItemNom=" + selectedId, parent.DBConnection);
 				sql.ExecuteNonQuery();
+				memoryDataset.deleteRecord(usePager ? selectedRow + (page - 1)*numOfVisibleRows : selectedRow);
+				initGrid();
 			}
 		}
 		

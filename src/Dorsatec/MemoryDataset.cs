@@ -78,6 +78,11 @@ namespace Dorsatec
             dataTypes.Add(dataType);
         }
 
+        public void deleteRecord(int idx)
+        {
+            records.RemoveAt(idx);
+        }
+
         public int getRecordCount()
         {
             return records.Count;

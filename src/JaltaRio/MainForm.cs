@@ -214,13 +214,13 @@ namespace JaltaRio
         public void reportError(string title, string detail)
         {
             hideWorkingDialog();
-            MessageBox.Show(detail, title, MessageBoxButtons.OK, MessageBoxIcon.Hand, MessageBoxDefaultButton.Button1);
+            MessageBox.Show(title + (detail.Equals("") ? "" : "\n" + detail), "Error", MessageBoxButtons.OK, MessageBoxIcon.Hand, MessageBoxDefaultButton.Button1);
         }
 
         public void warning(string text, string detail)
         {
             hideWorkingDialog();
-            MessageBox.Show(detail, text, MessageBoxButtons.OK, MessageBoxIcon.Exclamation, MessageBoxDefaultButton.Button1);
+            MessageBox.Show(text + (detail.Equals("") ? "" : "\n" + detail), "Warning", MessageBoxButtons.OK, MessageBoxIcon.Exclamation, MessageBoxDefaultButton.Button1);
         }
 
         public void showWorkingDialog(string text)
@@ -368,7 +368,6 @@ namespace JaltaRio
             catch (Exception e)
             {
                 reportError("Error in check version", e.Message);
-                return;
             }
             if (!IsDisposed && activePanel != null)
             {

@@ -72,8 +72,12 @@ CDSServer.execute sends; the reply is {"Object": "<JSON text>"} with Error, Mess
 both values from Search_Phrase as "low;high".
 In scripts, [@Name] is the column: a field id of the table, a field's display or local name in a
 Fromserver/Toserver section of an app in apps/ (or, in the old API, a DbPublicName of the request's
-columns), or ItemNom / Row Number / id for the row id. Values are kept as text; sum, average, min
-and max treat them as numbers when they all read as numbers.
+columns), or ItemNom / Row Number / id for the row id. A value whose plain number form is its
+text ("5", "-3", "2.5"; not "0001" or "1.50") is kept, compared and ordered as a number, also one
+quoted in a script ('5'); other values as text; either reads back as the text saved. "DataTypes"
+gives a column whose non-empty values are all numbers as INTEGER (whole numbers) or REAL, others
+as TEXT (columns an older server made as TEXT stay text). Sum, average, min and max treat values
+as numbers when they all read as numbers.
 
 stubs/server/data, the data folder shipped for the README's start (run the server on a copy, as
 it writes into its data folder): the app Demo (apps/Demo/app.rap: a label, an input, Save and
@@ -433,8 +437,8 @@ def ensure_table(con, table, fields):
         cols = {"id": "INTEGER"}
     for f in fields:
         if not is_id(f) and f != "" and f not in cols:
-            con.execute("ALTER TABLE " + qi(table) + " ADD COLUMN " + qi(f) + " TEXT")
-            cols[f] = "TEXT"
+            con.execute("ALTER TABLE " + qi(table) + " ADD COLUMN " + qi(f))
+            cols[f] = ""
     return cols
 
 
@@ -444,10 +448,16 @@ def col_expr(cols, field):
     return qi(field) if field in cols else "NULL"
 
 
-def data_type(cols, field):
+def data_type(con, table, cols, field):
     if is_id(field):
         return "INTEGER"
     t = cols.get(field, "").upper()
+    if field in cols and t == "":
+        kinds = {k for (k,) in con.execute("SELECT DISTINCT typeof(" + qi(field) + ") FROM " + qi(table)
+                                           + " WHERE " + qi(field) + " <> ''")}
+        if kinds and kinds <= {"integer", "real"}:
+            return "INTEGER" if kinds == {"integer"} else "REAL"
+        return "TEXT"
     if "INT" in t:
         return "INTEGER"
     if "REAL" in t or "FLOA" in t or "DOUB" in t:
@@ -480,6 +490,25 @@ def text(v):
     return "" if v is None else str(v)
 
 
+def stored(v):
+    """The value as kept: a number when its plain form is the text ("5", "-3", "2.5"), else the text."""
+    s = text(v)
+    if re.fullmatch(r"-?\d{1,19}", s) and str(int(s)) == s and -2 ** 63 <= int(s) < 2 ** 63:
+        return int(s)
+    if re.fullmatch(r"-?\d+\.\d+", s) and repr(float(s)) == s:
+        return float(s)
+    return s
+
+
+def numbers_in(sql):
+    """A quoted literal of a script that reads as a number ('5') becomes the number."""
+    def repl(m):
+        v = m.group(0) if m.group(1) is None else stored(m.group(1))
+        return m.group(0) if isinstance(v, str) else "(" + text(v) + ")"
+
+    return re.sub(r"\"(?:[^\"]|\"\")*\"|--[^\n]*|/\*.*?\*/|'((?:[^']|'')*)'", repl, sql, flags=re.S)
+
+
 def resolve_script(script, con, table, names):
     """[@Name] -> the quoted column; makes the table and the named columns when missing."""
     fields = []
@@ -501,7 +530,7 @@ def resolve_script(script, con, table, names):
         fields.append(f)
         return "id" if f == "id" else qi(f)
 
-    sql = re.sub(r"\[@([^\]]*)\]", repl, script)
+    sql = numbers_in(re.sub(r"\[@([^\]]*)\]", repl, script))
     return sql, fields
 
 
@@ -531,10 +560,10 @@ def search_rows(con, table, kind, what, search1, search2, column_ids, script, na
         c = col_expr(cols, f)
         if what == "Equal":
             conds.append(c + " = ?")
-            params.append(search1)
+            params.append(stored(search1))
         elif what == "Not Equal":
             conds.append(c + " <> ?")
-            params.append(search1)
+            params.append(stored(search1))
         elif what == "Containing":
             conds.append(c + " LIKE ?")
             params.append("%" + search1 + "%")
@@ -582,7 +611,7 @@ def save_rows(con, table, kind, rows):
     ensure_table(con, table, sorted(fields))
     newid = ""
     for r in rows:
-        values = {k: text(v) for k, v in r.items() if not is_id(k) and k != ""}
+        values = {k: stored(v) for k, v in r.items() if not is_id(k) and k != ""}
         rid = text(r.get("id", r.get("0", r.get("ItemNom", ""))))
         exists = rid != "" and con.execute("SELECT 1 FROM " + qi(table) + " WHERE id = ?", (rid,)).fetchone()
         if kind == "insert" or (kind == "updateadd" and not exists):
@@ -664,11 +693,12 @@ def cmd_search(req, ctx):
             rows, cols = search_rows(con, table, kind, req.get("what", ""), text(req.get("search1", "")),
                                      text(req.get("search2", "")), text(req.get("columnId", "")).split(";"),
                                      req.get("script", ""), {})
+            types = {f: data_type(con, table, cols, f) for f in columns}
             con.commit()
         finally:
             con.close()
     out = [dict([("id", row_id(r, n))] + [(f, row_value(r, f)) for f in columns]) for n, r in enumerate(rows or [])]
-    reply = {"Rows": out, "DataTypes": {f: data_type(cols, f) for f in columns}}
+    reply = {"Rows": out, "DataTypes": types}
     if not out and kind != "table":
         reply["error"] = "Not found"
     return reply
