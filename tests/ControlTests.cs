@@ -37,6 +37,11 @@ namespace JaltaRio.Tests
         {
             Color p;
             using (Bitmap b = Shot(c)) p = b.GetPixel(x, y);
+            return Near(want, p);
+        }
+
+        static bool Near(Color want, Color p)
+        {
             return Math.Abs(p.R - want.R) + Math.Abs(p.G - want.G) + Math.Abs(p.B - want.B) < 60;
         }
 
@@ -49,7 +54,7 @@ namespace JaltaRio.Tests
                 using (Graphics g = Graphics.FromImage(b)) g.CopyFromScreen(c.PointToScreen(new Point(x, y)), Point.Empty, new Size(1, 1));
                 p = b.GetPixel(0, 0);
             }
-            return Math.Abs(p.R - want.R) + Math.Abs(p.G - want.G) + Math.Abs(p.B - want.B) < 60;
+            return Near(want, p);
         }
 
         /// <summary>Where the dark (text) pixels lie: "left", "center", "right" or "" (none).</summary>
