@@ -1,5 +1,7 @@
 using System;
+using System.Globalization;
 using System.IO;
+using System.Threading;
 using Dorsatec;
 using Xunit;
 
@@ -70,6 +72,25 @@ namespace JaltaRio.Tests
             {
                 Assert.Empty(c.Messages);
                 Assert.Equal(expected, c.Value("V"));
+            }
+        }
+
+        [Fact]
+        public void DateWithTheYearLastFollowsAYearFirstCulturesMonthDayOrder()
+        {
+            CultureInfo culture = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new CultureInfo("ja-JP");
+            try
+            {
+                using (Client c = Client.Run(App("STRTODATE('05/06/2024')")))
+                {
+                    Assert.Empty(c.Messages);
+                    Assert.Equal("2024-05-06", c.Value("V"));
+                }
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentCulture = culture;
             }
         }
 

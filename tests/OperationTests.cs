@@ -148,7 +148,7 @@ namespace JaltaRio.Tests
         static Client RunWithItems()
         {
             Client c = Client.Run(TableApp);
-            foreach (string row in new[] { "'A', 2", "'B', 4", "'A', 6" })
+            foreach (string row in new[] { "'A', 2", "'B', 4", "'A', 20000006" })
             {
                 new SQLiteCommand("INSERT INTO Items (Code, Qty) VALUES (" + row + ")", c.Form.DBConnection).ExecuteNonQuery();
             }
@@ -166,7 +166,7 @@ namespace JaltaRio.Tests
                 Assert.Equal("4", c.Value("V1"));
                 Assert.Equal("none", c.Value("V2"));
                 Assert.Equal("2|B|4", c.Value("VI") + "|" + c.Value("VC") + "|" + c.Value("VQ"));
-                Assert.Equal(new[] { "Code;Qty", "A;2", "B;4", "A;6" }, File.ReadAllLines(Client.Folder + "Export/found.csv"));
+                Assert.Equal(new[] { "Code;Qty", "A;2", "B;4", "A;20000006" }, File.ReadAllLines(Client.Folder + "Export/found.csv"));
             }
         }
 
@@ -178,9 +178,9 @@ namespace JaltaRio.Tests
                 c.Action<ActionButton>("GoTable").button_Click(null, null);
                 Assert.Empty(c.Messages);
                 Assert.Equal("End2", DorsatecUtils.lastStop);
-                Assert.Equal("12 2 6 4 2", string.Join(" ", c.Value("VS"), c.Value("VMin"), c.Value("VMax"), c.Value("VAvg"), c.Value("VD")));
+                Assert.Equal("20000012 2 20000006 6666670.66666667 2", string.Join(" ", c.Value("VS"), c.Value("VMin"), c.Value("VMax"), c.Value("VAvg"), c.Value("VD")));
                 Assert.Equal("3 2 0 0", string.Join(" ", c.Value("N1"), c.Value("N2"), c.Value("N3"), c.Value("N4")));
-                Assert.Equal(new[] { "Code;Qty", "B;4", "A;6" }, File.ReadAllLines(Client.Folder + "Export/items.csv"));
+                Assert.Equal(new[] { "Code;Qty", "B;4", "A;20000006" }, File.ReadAllLines(Client.Folder + "Export/items.csv"));
                 Assert.False(c.Form.tableExists("Items"));
             }
         }

@@ -187,7 +187,8 @@ Action end";
         [Fact]
         public void WithoutPagerLoadMoreAddsTheNextRows()
         {
-            using (Client c = Start(App("Items", Cols + "|$00631|$00580005"), 12))
+            // Image settings for the first column only: the second column shows its text.
+            using (Client c = Start(App("Items", Cols.Replace("|$01740\u00010", "|$01740") + "|$00631|$00580005"), 12))
             {
                 ActionTable grid = c.Action<ActionTable>("Grid");
                 Button more = (Button)Field(grid, "lblMoreRows");

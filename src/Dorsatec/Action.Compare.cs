@@ -109,12 +109,12 @@ namespace Dorsatec
                 compareNumeric = DorsatecUtils.asBoolean("$0048", properties);
                 compareText = DorsatecUtils.asBoolean("$0050", properties);
 						
-				// An operator is read only for the kind that is enabled. execute uses the text
-				// branch whenever compareNumeric is false.
+				// Only the operator of the kind execute uses is read: the text branch runs
+				// whenever compareNumeric is false.
 				if (compareNumeric)
                     numericOperator = DorsatecUtils.asString("$0049", properties);
 						
-				if (compareText)
+				if (!compareNumeric)
                     textOperator = DorsatecUtils.asString("$0051", properties);						
 			}
 			else

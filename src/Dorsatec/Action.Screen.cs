@@ -246,7 +246,7 @@ namespace Dorsatec
         {
 			Graphics g = e.Graphics ;
 			// The background is always filled white first, and OnPaint draws the image on top.
-			g.FillRectangle(new SolidBrush(Color.White), this.ClientRectangle) ;    
+			g.FillRectangle(Brushes.White, this.ClientRectangle) ;    
 		}
 		
 		public virtual bool PaintTransparentBackground(PaintEventArgs e, Point location)

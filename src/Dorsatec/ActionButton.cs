@@ -235,11 +235,12 @@ namespace Dorsatec
 
             Rectangle r = ClientRectangle;
             StringFormat format = new StringFormat();
+            SolidBrush brush = new SolidBrush(ForeColor);
             if (TextAlign == ContentAlignment.TopLeft)
             {
                 format.Alignment = StringAlignment.Near;
                 format.LineAlignment = StringAlignment.Center;
-                graphics.DrawString(Text, Font, new SolidBrush(ForeColor), r, format);
+                graphics.DrawString(Text, Font, brush, r, format);
             }
             else if (TextAlign == ContentAlignment.TopCenter)
             {
@@ -251,22 +252,24 @@ namespace Dorsatec
                     int left = (Width / 2) - ((int)size.Width / 2);
                     int top = (Height / 2) - ((int)size.Height / 2);
                     Rectangle rr = new Rectangle(ClientRectangle.Left + left, ClientRectangle.Top + top, (int)size.Width, (int)size.Height);
-                    graphics.DrawString(Text, Font, new SolidBrush(ForeColor), rr, format);
+                    graphics.DrawString(Text, Font, brush, rr, format);
                 }
                 else
                 {
                     // Text wider than the control is centred horizontally in the full rectangle.
                     // LineAlignment keeps its default here, so the text starts at the top.
                     format.Alignment = StringAlignment.Center;
-                    graphics.DrawString(Text, Font, new SolidBrush(ForeColor), r, format);
+                    graphics.DrawString(Text, Font, brush, r, format);
                 }
             }
             else if (TextAlign == ContentAlignment.TopRight)
             {
                 format.Alignment = StringAlignment.Far;
                 format.LineAlignment = StringAlignment.Center;
-                graphics.DrawString(Text, Font, new SolidBrush(ForeColor), r, format);
+                graphics.DrawString(Text, Font, brush, r, format);
             }
+            brush.Dispose();
+            format.Dispose();
         }
 
         protected override void OnPaintBackground(PaintEventArgs e)

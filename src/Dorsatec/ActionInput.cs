@@ -235,7 +235,7 @@ namespace Dorsatec
                 case InputType.Number: if (minCharacters > 0)
                 {
                     for (int i = 0; i < Text.Length; i++)
-                        if (!char.IsDigit(this.Text[i]) && this.Text[i] != Convert.ToChar(CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator))
+                        if (!char.IsDigit(this.Text[i]) && this.Text[i] != Convert.ToChar(CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator) && ",.-".IndexOf(this.Text[i]) == -1)
                         {
                             Text = "";
                             return "Insert number";
@@ -315,6 +315,7 @@ namespace Dorsatec
                 }
                 else
                 {
+                    if (scan) DorsatecUtils.barcodeReader.disable_reader();
                     if (!screen.freeEdits) ReadOnly = true;
                     parent.Focus();
                     appPanel.goToAction(name);
@@ -348,7 +349,7 @@ namespace Dorsatec
                         if (upperCase && !e.Handled)
                         {
                             if (SelectionLength > 0) Text = Text.Remove(SelectionStart, SelectionLength);
-                            Text = Text.Insert(SelectionStart, ("" + Char.ToUpper(e.KeyChar)));
+                            Text = Text.Insert(pos, ("" + Char.ToUpper(e.KeyChar)));
                             SelectionStart = pos + 1;
                             e.Handled = true;
                         }
@@ -357,7 +358,7 @@ namespace Dorsatec
                         if (upperCase)
                         {
                             if (SelectionLength > 0) Text = Text.Remove(SelectionStart, SelectionLength);
-                            Text = Text.Insert(SelectionStart, ("" + Char.ToUpper(e.KeyChar)));                            
+                            Text = Text.Insert(pos, ("" + Char.ToUpper(e.KeyChar)));                            
                             SelectionStart = pos + 1;
                             e.Handled = true;
                         }

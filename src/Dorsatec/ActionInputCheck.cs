@@ -152,6 +152,7 @@ namespace Dorsatec
                 Pen myPen = new Pen(Color.White, 3);
                 gfx.DrawLine(myPen, Width / 3, Height / 2, Width / 2, Height / 3 * 2);
                 gfx.DrawLine(myPen, Width / 2, Height / 3 * 2, Width / 3 * 2, Height / 3);
+                myPen.Dispose();
             }
         }
 

@@ -935,7 +935,7 @@ namespace Dorsatec {
                     if(reader.IsDBNull(0)) { 
                         result = "";
                     } else if(DorsatecUtils.IsNumericType(reader.GetFieldType(0))) {
-                        result = reader.GetFloat(0).ToString();
+                        result = reader.GetDouble(0).ToString();
                     } else {
                         result = reader.GetString(0);
                     }
@@ -947,6 +947,7 @@ namespace Dorsatec {
                 }
             } finally {
                 reader.Close();
+                command.Dispose();
             }
             return result;
         }

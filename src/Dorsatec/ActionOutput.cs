@@ -128,6 +128,10 @@ namespace Dorsatec
                     this.BackColor = Color.Transparent;
                 }
                 String realValue = this.appPanel.getActionValue(this.value);
+                // The old picture is let go first: LoadImage may show a message box, and a paint
+                // meanwhile must not draw a disposed bitmap.
+                if (backBmp != null) backBmp.Dispose();
+                backBmp = null;
                 backBmp = DorsatecUtils.LoadImage(this.parent, realValue);
                 this.Invalidate();
             }
@@ -160,6 +164,7 @@ namespace Dorsatec
         {
             if (showWhat == SHOW_IMAGE)
             {
+                if (backBmp != null) backBmp.Dispose();
                 backBmp = null;
                 if (!value.Equals(""))
                 {
@@ -280,6 +285,8 @@ namespace Dorsatec
             rect.Width = (int)(((float)x2 * percent) / 100.0);
             rect.Height = y2;
             g.FillRectangle(sb, rect);
+            p.Dispose();
+            sb.Dispose();
         }
 
         private void DrawWifi(Graphics g, Rectangle rect)
@@ -312,6 +319,8 @@ namespace Dorsatec
                     g.DrawRectangle(p, rect);
                 }
             }
+            p.Dispose();
+            sb.Dispose();
         }
 
         protected override void OnPaint(PaintEventArgs e)
@@ -366,11 +375,12 @@ namespace Dorsatec
 
                 Rectangle rect = this.ClientRectangle;
                 StringFormat sFormat = new StringFormat();
+                SolidBrush brush = new SolidBrush(this.ForeColor);
                 if (this.TextAlign == ContentAlignment.TopLeft)
                 {
                     sFormat.Alignment = StringAlignment.Near;
                     sFormat.LineAlignment = StringAlignment.Center;
-                    g.DrawString(this.Text, this.Font, new SolidBrush(this.ForeColor), (RectangleF)rect, sFormat);
+                    g.DrawString(this.Text, this.Font, brush, (RectangleF)rect, sFormat);
                 }
                 else if (this.TextAlign == ContentAlignment.TopCenter)
                 {
@@ -380,20 +390,22 @@ namespace Dorsatec
                         int left = (this.Width / 2) - ((int)size.Width / 2);
                         int top = (this.Height / 2) - ((int)size.Height / 2);
                         rect = new Rectangle(ClientRectangle.Left + left, ClientRectangle.Top + top, (int)size.Width, (int)size.Height);
-                        g.DrawString(this.Text, this.Font, new SolidBrush(this.ForeColor), (RectangleF)rect, sFormat);
+                        g.DrawString(this.Text, this.Font, brush, (RectangleF)rect, sFormat);
                     }
                     else
                     {
                         sFormat.Alignment = StringAlignment.Center;
-                        g.DrawString(this.Text, this.Font, new SolidBrush(this.ForeColor), (RectangleF)rect, sFormat);
+                        g.DrawString(this.Text, this.Font, brush, (RectangleF)rect, sFormat);
                     }
                 }
                 else if (this.TextAlign == ContentAlignment.TopRight)
                 {
                     sFormat.Alignment = StringAlignment.Far;
                     sFormat.LineAlignment = StringAlignment.Center;
-                    g.DrawString(this.Text, this.Font, new SolidBrush(this.ForeColor), (RectangleF)rect, sFormat);
+                    g.DrawString(this.Text, this.Font, brush, (RectangleF)rect, sFormat);
                 }
+                brush.Dispose();
+                sFormat.Dispose();
             }
         }
 

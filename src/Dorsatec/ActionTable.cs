@@ -358,6 +358,7 @@ namespace Dorsatec {
 						}
 					} finally {
 						reader.Close ();
+						cmd.Dispose ();
 					}
 				}
 		}
@@ -493,7 +494,7 @@ namespace Dorsatec {
         public void addCallStack(JObject stackItem) { }
 		
 		void createHeaderAndFooter(){
-			header.Controls.Clear();
+			while (header.Controls.Count > 0) header.Controls[0].Dispose();
 
 			if (headerVisible){
 				header.Visible = true;
@@ -1437,7 +1438,7 @@ namespace Dorsatec {
 			public bool bold;
 
 			public bool isImage;
-			public string fixedText;
+			public string fixedText = "";
 			public bool alignHeader;
 			public string text;
 		}

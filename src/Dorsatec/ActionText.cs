@@ -156,6 +156,7 @@ namespace Dorsatec {
 
 			Rectangle boundsRect = this.ClientRectangle;
 			StringFormat stringFormat = new StringFormat();
+			SolidBrush brush = new SolidBrush(this.ForeColor);
 			// Left-aligned text is vertically centred only when it fits on one line; wider text is
 			// drawn from the top so wrapped lines stay inside the bounds.
 			if (this.TextAlign == ContentAlignment.TopLeft) {
@@ -166,7 +167,7 @@ namespace Dorsatec {
 				if (textSize.Width <= boundsRect.Width) {
 					stringFormat.LineAlignment = StringAlignment.Center;
 				}
-				g.DrawString(this.Text, this.Font, new SolidBrush(this.ForeColor), boundsRect, stringFormat);
+				g.DrawString(this.Text, this.Font, brush, boundsRect, stringFormat);
 			}
 			else if (this.TextAlign == ContentAlignment.TopCenter) {
 				SizeF textSize = g.MeasureString(this.Text, this.Font);
@@ -178,11 +179,11 @@ namespace Dorsatec {
 					int py = this.Height / 2 - (int)textSize.Height / 2;
 
 					Rectangle centerTextRect = new Rectangle(this.ClientRectangle.Left + px, this.ClientRectangle.Top + py, (int)textSize.Width, (int)textSize.Height);
-					g.DrawString(this.Text, this.Font, new SolidBrush(this.ForeColor), centerTextRect, stringFormat);
+					g.DrawString(this.Text, this.Font, brush, centerTextRect, stringFormat);
 				}
 				else {
 					stringFormat.Alignment = StringAlignment.Center;
-					g.DrawString(this.Text, this.Font, new SolidBrush(this.ForeColor), boundsRect, stringFormat);
+					g.DrawString(this.Text, this.Font, brush, boundsRect, stringFormat);
 				}
 			}
 			else if (this.TextAlign == ContentAlignment.TopRight)
@@ -190,8 +191,10 @@ namespace Dorsatec {
 				stringFormat.Alignment = StringAlignment.Far;
 				stringFormat.LineAlignment = StringAlignment.Center;
 
-				g.DrawString(this.Text, this.Font, new SolidBrush(this.ForeColor), boundsRect, stringFormat);
+				g.DrawString(this.Text, this.Font, brush, boundsRect, stringFormat);
 			}
+			brush.Dispose();
+			stringFormat.Dispose();
 		}
 
 		protected override void OnPaintBackground(PaintEventArgs e) {

@@ -115,7 +115,7 @@ namespace Dorsatec
 
         public void start_reader()
         {
-            reader.PressTrigger();
+            if (reader != null) reader.PressTrigger();
         }
 
         private void reader_GoodReadEvent(datalogic.datacapture.ScannerEngine sender)

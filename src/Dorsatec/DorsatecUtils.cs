@@ -115,7 +115,7 @@ namespace Dorsatec
                 }
                 i++;
             }
-            if (i > previous)
+            if (s.Length > previous)
             {
                 l.Add(s.Substring(previous, s.Length - previous));
             }
@@ -178,7 +178,7 @@ namespace Dorsatec
                 }
                 i++;
             }
-            if (i > previous)
+            if (s.Length > previous)
             {
                 l.Add(s.Substring(previous, s.Length - previous));
             }
@@ -860,9 +860,8 @@ namespace Dorsatec
                     }
                     else
                     {
-                        d = n3;
-                        m = n2;
-                        y = n1;
+                        d = n2;
+                        m = n1;
                     }
                 }
             }
@@ -1160,7 +1159,7 @@ namespace Dorsatec
                         }
                         else if (i == 1)
                         {
-                            if (!values.Get("name").Equals(tableName))
+                            if (!values.Get("name").Equals(tbl.tableName))
                             {
                                 return false;
                             }

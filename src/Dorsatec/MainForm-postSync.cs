@@ -450,8 +450,8 @@ namespace Dorsatec
                     {
                         File.Delete(folder + "JaltaRio_new.exe");
                     }
-                    FileStream fs = new FileStream(folder + "JaltaRio_new.exe", FileMode.CreateNew);
                     byte[] data = Convert.FromBase64String(base64);
+                    FileStream fs = new FileStream(folder + "JaltaRio_new.exe", FileMode.CreateNew);
                     fs.Write(data, 0, data.Length);
                     fs.Close();
                     updated = true;

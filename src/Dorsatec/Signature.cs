@@ -3,7 +3,7 @@
  * draws a segment from the last point straight into the bitmap and records it in Points, and mouse
  * up ends the stroke. OnPaint only copies the bitmap to the screen. The bitmap is recreated blank
  * whenever the control's size no longer matches it, which wipes any strokes. Save writes the
- * bitmap, Clear blanks it and LoadImage replaces it.
+ * bitmap, Clear blanks it and LoadImage replaces it with a picture scaled to the control.
  */
 using System;
 using System.Windows.Forms;
@@ -148,6 +148,8 @@ namespace Dorsatec
         {
             try
             {
+                if (GraphicsHandle != null) GraphicsHandle.Dispose();
+                if (BackGroundImage != null) BackGroundImage.Dispose();
                 BackGroundImage = new Bitmap(Math.Max(this.Width, 1), Math.Max(this.Height, 1));
                 GraphicsHandle = Graphics.FromImage(BackGroundImage);
                 GraphicsHandle.Clear(Color.White);
@@ -178,8 +180,10 @@ namespace Dorsatec
         {
             try
             {
-                // GraphicsHandle is rebound to the loaded image, so later strokes draw onto it.
-                BackGroundImage = new Bitmap(ImageFileName);
+                // The image is scaled to the control, so the next paint keeps it, and GraphicsHandle
+                // is rebound to it, so later strokes draw onto it.
+                using (Bitmap loaded = new Bitmap(ImageFileName))
+                    BackGroundImage = new Bitmap(loaded, Math.Max(this.Width, 1), Math.Max(this.Height, 1));
                 GraphicsHandle = Graphics.FromImage(BackGroundImage);
                 base.Invalidate();
             }

@@ -86,6 +86,7 @@ namespace JaltaRio
                     port.StopBits = StopBits.One;
                     port.Open();
                     port.WriteLine(data);
+                    port.Close();
                 }
                 else
                 {

@@ -103,7 +103,7 @@ namespace RPNExpression
                 }
                 else
                 {
-                    day = val3; month = val2; year = val1;
+                    day = val2; month = val1;
                 }
             }
         }
