@@ -66,7 +66,7 @@ namespace Dorsatec
             // DorsatecUtils.fontResize factor.
             float size = parent.vPFont(this, DorsatecUtils.asInteger("$0006", properties)) * DorsatecUtils.fontResize;
             // A style of 0 is regular, so the only style option is bold.
-            FontStyle style = 0;
+            FontStyle style = FontStyle.Regular;
             if (DorsatecUtils.asBoolean("$0007", properties))
                 style = FontStyle.Bold;
             Font = new Font("Arial", size, style);
@@ -140,12 +140,12 @@ namespace Dorsatec
         {
             switch (type)
             {
-                case 4: Visible = true; break;
-                case 5: Visible = false; break;
-                case 6: Enabled = true; break;
-                case 7: Enabled = false; break;
-                case 9: BackColor = DorsatecUtils.intToColor(Convert.ToInt32(parameters)); break;
-                case 10: ForeColor = DorsatecUtils.intToColor(Convert.ToInt32(parameters)); break;
+                case Notify.NOTIFY_TYPE_SHOW: Visible = true; break;
+                case Notify.NOTIFY_TYPE_HIDE: Visible = false; break;
+                case Notify.NOTIFY_TYPE_ENABLE: Enabled = true; break;
+                case Notify.NOTIFY_TYPE_DISABLE: Enabled = false; break;
+                case Notify.NOTIFY_TYPE_COLOR: BackColor = DorsatecUtils.intToColor(Convert.ToInt32(parameters)); break;
+                case Notify.NOTIFY_TYPE_TEXTCOLOR: ForeColor = DorsatecUtils.intToColor(Convert.ToInt32(parameters)); break;
             }
         }
 
@@ -162,7 +162,7 @@ namespace Dorsatec
                 // written and no navigation happens.
                 for (int i = 0; i < appPanel.actions.Count; i++)
                 {
-                    if ((object)appPanel.actions[i].getScreen() == (object)getScreen())
+                    if (appPanel.actions[i].getScreen() == getScreen())
                     {
                         string err = appPanel.actions[i].validate();
                         if (!err.Equals(""))

@@ -196,28 +196,28 @@ namespace Dorsatec
         {
             switch (type)
             {
-                case 1:
+                case Notify.NOTIFY_TYPE_RESET:
                     value = "";
                     Text = "";
                     break;
-                case 4:
+                case Notify.NOTIFY_TYPE_SHOW:
                     Visible = true;
                     isVisible = true;
                     break;
-                case 5:
+                case Notify.NOTIFY_TYPE_HIDE:
                     Visible = false;
                     isVisible = false;
                     break;
-                case 6:
+                case Notify.NOTIFY_TYPE_ENABLE:
                     ReadOnly = false;
                     break;
-                case 7:
+                case Notify.NOTIFY_TYPE_DISABLE:
                     ReadOnly = true;
                     break;
-                case 9:
+                case Notify.NOTIFY_TYPE_COLOR:
                     BackColor = DorsatecUtils.intToColor(Convert.ToInt32(parameters));
                     break;
-                case 10:
+                case Notify.NOTIFY_TYPE_TEXTCOLOR:
                     ForeColor = DorsatecUtils.intToColor(Convert.ToInt32(parameters));
                     break;
             }

@@ -85,25 +85,25 @@ namespace Dorsatec
         {
             switch (type)
             {
-                case 1:
+                case Notify.NOTIFY_TYPE_RESET:
                     isChecked = false;
                     break;
-                case 4:
+                case Notify.NOTIFY_TYPE_SHOW:
                     Visible = true;
                     break;
-                case 5:
+                case Notify.NOTIFY_TYPE_HIDE:
                     Visible = false;
                     break;
-                case 6:
+                case Notify.NOTIFY_TYPE_ENABLE:
                     readOnly = false;
                     break;
-                case 7:
+                case Notify.NOTIFY_TYPE_DISABLE:
                     readOnly = true;
                     break;
-                case 9:
+                case Notify.NOTIFY_TYPE_COLOR:
                     BackColor = DorsatecUtils.intToColor(Convert.ToInt32(parameters));
                     break;
-                case 10:
+                case Notify.NOTIFY_TYPE_TEXTCOLOR:
                     ForeColor = DorsatecUtils.intToColor(Convert.ToInt32(parameters));
                     break;
             }

@@ -51,7 +51,7 @@ namespace Dorsatec
             this.BackColor = DorsatecUtils.asColor("$0005", properties);
             this.transparent = DorsatecUtils.asBoolean("$0127", properties);
             int fontSize = DorsatecUtils.asInteger("$0006", properties);
-            float resizedFont = (float)(this.parent.vPFont(this, fontSize) * DorsatecUtils.fontResize);
+            float resizedFont = this.parent.vPFont(this, fontSize) * DorsatecUtils.fontResize;
             FontStyle style = FontStyle.Regular;
             if (DorsatecUtils.asBoolean("$0007", properties))
             {
@@ -217,7 +217,7 @@ namespace Dorsatec
                         appPanel.parent.setWifiOutput(this);
                     }
                     break;
-                case 1:
+                case Notify.NOTIFY_TYPE_RESET:
                     if (showWhat == SHOW_IMAGE)
                     {
                         if (this.transparent)
@@ -234,16 +234,16 @@ namespace Dorsatec
                         this.Invalidate();
                     }
                     break;
-                case 4:
+                case Notify.NOTIFY_TYPE_SHOW:
                     this.Visible = true;
                     break;
-                case 5:
+                case Notify.NOTIFY_TYPE_HIDE:
                     this.Visible = false;
                     break;
-                case 9:
+                case Notify.NOTIFY_TYPE_COLOR:
                     this.BackColor = DorsatecUtils.intToColor(Convert.ToInt32(parameters));
                     break;
-                case 10:
+                case Notify.NOTIFY_TYPE_TEXTCOLOR:
                     this.ForeColor = DorsatecUtils.intToColor(Convert.ToInt32(parameters));
                     break;
             }
@@ -353,14 +353,14 @@ namespace Dorsatec
                             h2 = this.Height;
                             w2 = (int)((float)h2 * bmpRatio);
                             y2 = 0;
-                            x2 = (int)(this.Width - w2) / 2;
+                            x2 = (this.Width - w2) / 2;
                         }
                         else
                         {
                             w2 = this.Width;
                             h2 = (int)((float)w2 / bmpRatio);
                             x2 = 0;
-                            y2 = (int)(this.Height - h2) / 2;
+                            y2 = (this.Height - h2) / 2;
                         }
 
                         g.DrawImage(this.backBmp, new Rectangle(x2, y2, w2, h2),

@@ -66,7 +66,7 @@ namespace Dorsatec
             }
 
             List<String> list = DorsatecUtils.getList(DorsatecUtils.asString("$0027", properties), ';');
-            int count = (int)list.Count / 4;
+            int count = list.Count / 4;
             for (int i = 0; i < count; i++)
             {
                 RapField field = new RapField();

@@ -121,7 +121,7 @@ namespace Dorsatec
 				
                 // clear data if needed.
                 if (clearData)
-                    panel.notify(1, "", panel.activeScreen);
+                    panel.notify(Notify.NOTIFY_TYPE_RESET, "", panel.activeScreen);
 
                 this.Visible = false;
 	            // The panel is added to pMain only after init or run. STOP keeps the old flow from
@@ -153,7 +153,7 @@ namespace Dorsatec
 				
                 // clear data if needed.
                 if (clearData)
-                    parent.activePanel.notify(1, "", parent.activePanel.activeScreen);
+                    parent.activePanel.notify(Notify.NOTIFY_TYPE_RESET, "", parent.activePanel.activeScreen);
                     
                 // NEXT lets the current panel go on to the action after this one.
                 return ActionFlow.NEXT;

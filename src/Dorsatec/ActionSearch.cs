@@ -688,7 +688,7 @@ namespace Dorsatec
                 }
 
 				CDSServer cdsServer = new CDSServer();
-				string responseStr = cdsServer.execute(appPanel, what, name, tbl.tableName, ((object)tbl.cdsId).ToString(), search1, 
+				string responseStr = cdsServer.execute(appPanel, what, name, tbl.tableName, tbl.cdsId.ToString(), search1, 
 					ids.Remove(ids.Length - 1, 1), notThisValue, lines, false, "", useScript, excludeWhereStr, tbl.useIntegrationServer);
                 OnTaskCompleted(responseStr);
             }
@@ -890,7 +890,7 @@ namespace Dorsatec
         {
             switch (type)
             {
-                case 1:
+                case Notify.NOTIFY_TYPE_RESET:
                 {
                     if (parameters.Equals("all") || parameters.Equals("op"))
                     {
@@ -1102,7 +1102,7 @@ namespace Dorsatec
                 {
                     try
                     {
-                        DorsatecUtils.PlaySound(parent.getFolder("Media") + "error.wav", System.IntPtr.Zero, 131073);
+                        DorsatecUtils.PlaySound(parent.getFolder("Media") + "error.wav", System.IntPtr.Zero, (int)(DorsatecUtils.SND.FILENAME | DorsatecUtils.SND.ASYNC));
                     }
                     catch (Exception e)
                     {

@@ -130,7 +130,7 @@ namespace Dorsatec
 				{
 					try
 					{
-						DorsatecUtils.PlaySound(parent.getFolder(folder) + fn, (IntPtr)0, (int)(DorsatecUtils.SND.FILENAME | DorsatecUtils.SND.ASYNC));
+						DorsatecUtils.PlaySound(parent.getFolder(folder) + fn, IntPtr.Zero, (int)(DorsatecUtils.SND.FILENAME | DorsatecUtils.SND.ASYNC));
 					}
 					catch (Exception e)
 					{

@@ -466,26 +466,26 @@ namespace Dorsatec {
                 case 11:
                     parent.activeTable = this;
                     break;
-	            case 1:
+	            case Notify.NOTIFY_TYPE_RESET:
 					memoryDataset.empty();
 					initGrid();
 	                break;
-	            case 3:
+	            case Notify.NOTIFY_TYPE_REFRESH_TABLE_VARIABLES:
 					if (tableName.Equals(parameters)) {
 						memoryDataset.empty();
 						initGrid();
 					}
 	                break;
-	            case 4:
+	            case Notify.NOTIFY_TYPE_SHOW:
 	                Visible = true;
 	                break;
-	            case 5:
+	            case Notify.NOTIFY_TYPE_HIDE:
 	                Visible = false;
 	                break;
-	            case 6:
+	            case Notify.NOTIFY_TYPE_ENABLE:
 	                IsEnabled = true;
 	                break;
-	            case 7:
+	            case Notify.NOTIFY_TYPE_DISABLE:
 	                IsEnabled = false;
 	                break;
             }
@@ -1073,9 +1073,9 @@ namespace Dorsatec {
                     if (columns[i].isImage) {
                         ImageCell cell = (ImageCell)row.cells[j];
                         if (columns[i].fixedText.Equals("")) {
-                            cell.Image = (Image)DorsatecUtils.LoadImage(parent, columns[i].prefix + rec.fields[i]);
+                            cell.Image = DorsatecUtils.LoadImage(parent, columns[i].prefix + rec.fields[i]);
                         } else {
-                            cell.Image = (Image)DorsatecUtils.LoadImage(parent, columns[i].fixedText);
+                            cell.Image = DorsatecUtils.LoadImage(parent, columns[i].fixedText);
                         }
                     } else {
                         GridCell cell = (GridCell)row.cells[j];
@@ -1126,7 +1126,7 @@ namespace Dorsatec {
 
                 cell.SizeMode = PictureBoxSizeMode.CenterImage;
                 Bitmap image = new Bitmap(System.Reflection.Assembly.GetExecutingAssembly().GetManifestResourceStream("JaltaRio.Images.trash.png"));
-                cell.Image = (Image)image;
+                cell.Image = image;
 
                 cell.Click += new EventHandler(del_Tap);
                 left += parent.hPx(15);

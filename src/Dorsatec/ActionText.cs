@@ -112,10 +112,10 @@ namespace Dorsatec {
         /// </summary>
         public void notify(int type, string parameters) {
             switch(type) {
-            case 4 : this.Visible = true; break;
-            case 5 : this.Visible = false; break;
-            case 9 : this.BackColor = DorsatecUtils.intToColor(Convert.ToInt32(parameters)); break;
-            case 10 : this.ForeColor = DorsatecUtils.intToColor(Convert.ToInt32(parameters)); break;
+            case Notify.NOTIFY_TYPE_SHOW : this.Visible = true; break;
+            case Notify.NOTIFY_TYPE_HIDE : this.Visible = false; break;
+            case Notify.NOTIFY_TYPE_COLOR : this.BackColor = DorsatecUtils.intToColor(Convert.ToInt32(parameters)); break;
+            case Notify.NOTIFY_TYPE_TEXTCOLOR : this.ForeColor = DorsatecUtils.intToColor(Convert.ToInt32(parameters)); break;
             }
         }
 

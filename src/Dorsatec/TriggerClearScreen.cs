@@ -30,11 +30,11 @@ namespace Dorsatec
             {
                 // activePanel is looked up at activation time rather than stored, so the trigger
                 // acts on whichever panel is active when it fires.
-                parent.activePanel.notify(1, "all", parent.activePanel.activeScreen);
+                parent.activePanel.notify(Notify.NOTIFY_TYPE_RESET, "all", parent.activePanel.activeScreen);
             }
             else
             {
-                parent.activePanel.notify(1, "", parent.activePanel.activeScreen);
+                parent.activePanel.notify(Notify.NOTIFY_TYPE_RESET, "", parent.activePanel.activeScreen);
             }
             return ActionFlow.CONTINUE;
         }
