@@ -596,16 +596,16 @@ namespace Dorsatec {
                             }
                         }
                 } else if(operation == OPERATION_EXPRESSION) {
-                        object ee = appPanel.CalcExpression(expression);
-                        if(ee is DateTime) {
-                            DateTime dt = (DateTime) ee;
+                        object exprValue = appPanel.CalcExpression(expression);
+                        if(exprValue is DateTime) {
+                            DateTime dt = (DateTime) exprValue;
                             if(dt.Date == dt) {
                                 result = string.Format("{0:yyyy-MM-dd}", dt);
                             } else {
                                 result = string.Format("{0:yyyy-MM-dd HH:mm:ss}", dt);
                             }
                         } else {
-                            result = ee.ToString();
+                            result = exprValue.ToString();
                         }
                 } else if(operation == OPERATION_TRANSLATE) { 
                         Action actionTable = appPanel.findAction(search);
@@ -626,8 +626,8 @@ namespace Dorsatec {
                     string fn = parent.getFolder("") + "startup.json";
                     if(File.Exists(fn)) {
                         string parName = getValue1();
-                        FileStream fs1 = new FileStream(fn, FileMode.Open, FileAccess.Read);
-                        using(StreamReader data = new StreamReader(fs1, Encoding.UTF8)) {
+                        FileStream fs = new FileStream(fn, FileMode.Open, FileAccess.Read);
+                        using(StreamReader data = new StreamReader(fs, Encoding.UTF8)) {
                             JObject parJson = JObject.Parse(data.ReadToEnd());
                             if(parJson[parName] != null) {
                                 result = (string) parJson[parName];
@@ -723,10 +723,10 @@ namespace Dorsatec {
                         if(overwrite && File.Exists(fileName)) {
                             File.Delete(fileName);
                         }
-                        bool exportHeaderAgain = File.Exists(fileName);
+                        bool fileExists = File.Exists(fileName);
                         using(StreamWriter exportFile = new StreamWriter(fileName, true)) {
                             string record = "";
-                            if(!exportHeaderAgain && exportHeader) {
+                            if(!fileExists && exportHeader) {
                                 for(int f=0; f<actionTable.getDataset().getFieldsCount(); f++) {
                                     if(f == 0) {
                                         record = actionTable.getDataset().fieldName(f);
@@ -884,8 +884,8 @@ namespace Dorsatec {
             JObject item = new JObject(
                 new JProperty("FieldName", new JValue("Result"))
             );
-            array.Add((JToken) item);
-            request.Add("Columns", (JToken) array);
+            array.Add(item);
+            request.Add("Columns", array);
         }
 
         public string getName() {

@@ -453,61 +453,61 @@ namespace Dorsatec
 		
 		private void initTriggers() {	
 			triggers.Clear();
-			List<string> triggerSection;
+			List<string> triggerParts;
 			List<string> triggersSection = DorsatecUtils.getSection(rap, "triggers begin", "triggers end");
 			for(int i = 0; i < triggersSection.Count; i++) {
-				string enable = triggersSection[i];
-				triggerSection = DorsatecUtils.getProperties(enable);
-				if(DorsatecUtils.controlType(triggerSection, "On Network Detection")) {
+				string triggerLine = triggersSection[i];
+				triggerParts = DorsatecUtils.getProperties(triggerLine);
+				if(DorsatecUtils.controlType(triggerParts, "On Network Detection")) {
 					TriggerNetwork trigger = new TriggerNetwork(parent);
-					trigger.name = triggerSection[0];
-					trigger.init(triggerSection);
+					trigger.name = triggerParts[0];
+					trigger.init(triggerParts);
 					triggers.Add(trigger);
-				} else if(DorsatecUtils.controlType(triggerSection, "Synchronization")) {
+				} else if(DorsatecUtils.controlType(triggerParts, "Synchronization")) {
 					TriggerSync trigger = new TriggerSync(parent);
 					trigger.appPanel = this;
-					trigger.name = triggerSection[0];
-					trigger.init(triggerSection);
+					trigger.name = triggerParts[0];
+					trigger.init(triggerParts);
 					triggers.Add(trigger);
-				} else if(DorsatecUtils.controlType(triggerSection, "UsbSync")) {
+				} else if(DorsatecUtils.controlType(triggerParts, "UsbSync")) {
 					TriggerUsbSync trigger = new TriggerUsbSync(parent);
-					trigger.name = triggerSection[0];
+					trigger.name = triggerParts[0];
 					triggers.Add(trigger);
-				} else if(DorsatecUtils.controlType(triggerSection, "Scan")) {
+				} else if(DorsatecUtils.controlType(triggerParts, "Scan")) {
 					TriggerScan trigger = new TriggerScan(parent);
-					trigger.name = triggerSection[0];
-					trigger.init(triggerSection);
+					trigger.name = triggerParts[0];
+					trigger.init(triggerParts);
 					triggers.Add(trigger);
-				} else if(DorsatecUtils.controlType(triggerSection, "Clear Screen")) {
+				} else if(DorsatecUtils.controlType(triggerParts, "Clear Screen")) {
 					TriggerClearScreen trigger = new TriggerClearScreen(parent);
-					trigger.name = triggerSection[0];
-					trigger.init(triggerSection);
+					trigger.name = triggerParts[0];
+					trigger.init(triggerParts);
 					triggers.Add(trigger);
-				} else if(DorsatecUtils.controlType(triggerSection, "KeyPress")) {
+				} else if(DorsatecUtils.controlType(triggerParts, "KeyPress")) {
 					TriggerKeyPress trigger = new TriggerKeyPress(parent);
 					trigger.appPanel = this;
-					trigger.name = triggerSection[0];
-					trigger.init(triggerSection);
+					trigger.name = triggerParts[0];
+					trigger.init(triggerParts);
 					triggers.Add(trigger);
-				} else if(DorsatecUtils.controlType(triggerSection, "Info")) {
+				} else if(DorsatecUtils.controlType(triggerParts, "Info")) {
 					// ignore
-				} else if(DorsatecUtils.controlType(triggerSection, "CheckVersion")) {
+				} else if(DorsatecUtils.controlType(triggerParts, "CheckVersion")) {
 					TriggerCheckVersion trigger = new TriggerCheckVersion(parent);
-					trigger.name = triggerSection[0];
-					trigger.init(triggerSection);
+					trigger.name = triggerParts[0];
+					trigger.init(triggerParts);
 					triggers.Add(trigger);
-				} else if(DorsatecUtils.controlType(triggerSection, "Net Server Message")) {
+				} else if(DorsatecUtils.controlType(triggerParts, "Net Server Message")) {
 					TriggerNetMessage trigger = new TriggerNetMessage(parent);
-					trigger.name = triggerSection[0];
-					trigger.init(triggerSection);
+					trigger.name = triggerParts[0];
+					trigger.init(triggerParts);
 					triggers.Add(trigger);
-				} else if(DorsatecUtils.controlType(triggerSection, "Timer")) {
+				} else if(DorsatecUtils.controlType(triggerParts, "Timer")) {
 					TriggerTimer trigger = new TriggerTimer(parent);
-					trigger.name = triggerSection[0];
-					trigger.init(triggerSection);
+					trigger.name = triggerParts[0];
+					trigger.init(triggerParts);
 					triggers.Add(trigger);
 				} else {
-					parent.reportError("Unknown trigger " + triggerSection[1], "");
+					parent.reportError("Unknown trigger " + triggerParts[1], "");
 				}
 			}			
 		}

@@ -253,7 +253,7 @@ namespace Dorsatec
         {
             for (int i = 0; i < properties.Count; i++)
             {
-                String s = ((String)properties[i]);
+                String s = properties[i];
                 if (s.Length >= name.Length && s.Substring(0, name.Length).Equals(name))
                 {
                     return s.Substring(name.Length);
@@ -266,7 +266,7 @@ namespace Dorsatec
         {
             for (int i = 0; i < properties.Count; i++)
             {
-                String s = ((String)properties[i]);
+                String s = properties[i];
                 if (s.Length >= name.Length && s.Substring(0, name.Length).Equals(name))
                 {
                     return Convert.ToInt32(s.Substring(name.Length));
@@ -279,7 +279,7 @@ namespace Dorsatec
         {
             for (int i = 0; i < properties.Count; i++)
             {
-                String s = ((String)properties[i]);
+                String s = properties[i];
                 if (s.Length >= name.Length && s.Substring(0, name.Length).Equals(name))
                 {
                     return Convert.ToInt32(s.Substring(name.Length));
@@ -297,7 +297,7 @@ namespace Dorsatec
         {
             for (int i = 0; i < properties.Count; i++)
             {
-                String s = ((String)properties[i]);
+                String s = properties[i];
                 if (s.Length >= name.Length && s.Substring(0, name.Length).Equals(name))
                 {
                     return Convert.ToInt64(s.Substring(name.Length)) == 1;
@@ -323,15 +323,14 @@ namespace Dorsatec
             bgr[2] = (byte)Int32.Parse(color.Substring(1, 2), System.Globalization.NumberStyles.HexNumber);
             bgr[1] = (byte)Int32.Parse(color.Substring(3, 2), System.Globalization.NumberStyles.HexNumber);
             bgr[0] = (byte)Int32.Parse(color.Substring(5, 2), System.Globalization.NumberStyles.HexNumber);
-            int c = BitConverter.ToInt32(bgr, 0);
-            return c;
+            return BitConverter.ToInt32(bgr, 0);
         }
 
         public static Color asColor(String name, List<String> properties)
         {
             for (int i = 0; i < properties.Count; i++)
             {
-                String s = ((String)properties[i]);
+                String s = properties[i];
                 if (s.Length >= name.Length && s.Substring(0, name.Length).Equals(name))
                 {
                     int c = Convert.ToInt32(s.Substring(name.Length));
@@ -351,7 +350,7 @@ namespace Dorsatec
         {
             for (int i = 0; i < properties.Count; i++)
             {
-                String s = ((String)properties[i]);
+                String s = properties[i];
                 if (s.Length >= name.Length && s.Substring(0, name.Length).Equals(name))
                 {
                     int c = Convert.ToInt32(s.Substring(name.Length));
@@ -466,7 +465,7 @@ namespace Dorsatec
                 String strLastValue = url.Substring(lvPos + 1);
                 try
                 {
-                    int lnLastValue = Convert.ToInt32(strLastValue);
+                    Convert.ToInt32(strLastValue);
                     return true;
                 }
                 catch (Exception)
@@ -513,7 +512,7 @@ namespace Dorsatec
             try
             {
                 UTF8Encoding encoding = new UTF8Encoding();
-                string postData = "";
+                string responseText = "";
 
                 byte[] bytes = encoding.GetBytes(request);
 
@@ -529,10 +528,10 @@ namespace Dorsatec
 
                 System.Text.Encoding enc = System.Text.Encoding.GetEncoding("utf-8");
                 StreamReader sr = new StreamReader(resp.GetResponseStream(), enc);
-                postData = sr.ReadToEnd();
+                responseText = sr.ReadToEnd();
                 sr.Close();
                 resp.Close();
-                return postData;
+                return responseText;
             }
             catch (Exception ex)
             {
@@ -547,7 +546,7 @@ namespace Dorsatec
             try
             {
                 UTF8Encoding encoding = new UTF8Encoding();
-                string postData = "";
+                string responseText = "";
                 HttpWebRequest req = (HttpWebRequest)HttpWebRequest.Create(url);
                 req.Headers.Add("dbfile", "1");
                 req.Method = "POST";
@@ -567,10 +566,10 @@ namespace Dorsatec
 
                 System.Text.Encoding enc = System.Text.Encoding.GetEncoding("utf-8");
                 StreamReader sr = new StreamReader(resp.GetResponseStream(), enc);
-                postData = sr.ReadToEnd();
+                responseText = sr.ReadToEnd();
                 sr.Close();
                 resp.Close();
-                return postData;
+                return responseText;
             }
             catch (Exception ex)
             {
@@ -640,13 +639,13 @@ namespace Dorsatec
 
         public static double StrToNum(string s)
         {
-            int indexPoint = s.LastIndexOf(',');
-            int indexComma = s.LastIndexOf('.');
+            int indexComma = s.LastIndexOf(',');
+            int indexPoint = s.LastIndexOf('.');
             int maxIndexOf;
-            if (indexPoint > indexComma)
-                maxIndexOf = indexPoint;
-            else
+            if (indexComma > indexPoint)
                 maxIndexOf = indexComma;
+            else
+                maxIndexOf = indexPoint;
             if (maxIndexOf > -1)
             {
                 char separator = s[maxIndexOf];
@@ -1096,12 +1095,12 @@ namespace Dorsatec
 
         public static bool tableExistsWithData(JaltaRio.MainForm parent, RapTable tbl, AppPanel appPanel)
         {
-            string getTableName = DorsatecUtils.getTableName(tbl, appPanel);
-            if (!getTableName.Equals(""))
+            string tableName = DorsatecUtils.getTableName(tbl, appPanel);
+            if (!tableName.Equals(""))
             {
                 try
                 {
-                    SQLiteCommand sql = new SQLiteCommand("SELECT COUNT(*) AS MyCount FROM " + getTableName, parent.DBConnection);
+                    SQLiteCommand sql = new SQLiteCommand("SELECT COUNT(*) AS MyCount FROM " + tableName, parent.DBConnection);
                     SQLiteDataReader reader = sql.ExecuteReader();
                     try
                     {

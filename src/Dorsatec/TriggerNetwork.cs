@@ -67,7 +67,7 @@ namespace Dorsatec
                         break;
                     }
 
-                    isConnected();
+                    checkConnection();
                     if (ready)
                     {
 
@@ -87,7 +87,7 @@ namespace Dorsatec
             }
         }
 
-        private void isConnected()
+        private void checkConnection()
         {
             try
             {

@@ -291,7 +291,7 @@ namespace Dorsatec
                             DorsatecUtils.profileTimes.Add("  we have resonse;" + Environment.TickCount);
                         }
 
-                        string err = "";
+                        string status = "";
                         for (int j = 0; j < webResponse.Headers.Count; j++)
                         {
                             if (webResponse.Headers.GetKey(j).Equals("error"))
@@ -300,10 +300,10 @@ namespace Dorsatec
                             }
                             else if (webResponse.Headers.GetKey(j).Equals("status"))
                             {
-                                err = webResponse.Headers[j];
+                                status = webResponse.Headers[j];
                             }
                         }
-                        if (err.Equals("ok"))
+                        if (status.Equals("ok"))
                         {
                             Stream srStream = webResponse.GetResponseStream();
                             Stream fStream = File.Create(dbNameNew);
@@ -324,7 +324,7 @@ namespace Dorsatec
                         }
                         else
                         {
-                            throw new System.Exception("Sync db file status " + err);
+                            throw new System.Exception("Sync db file status " + status);
                         }
 
                         if (DorsatecUtils.profile)
@@ -612,7 +612,7 @@ namespace Dorsatec
 
 
             HttpWebResponse webResponse = (HttpWebResponse)webRequest.GetResponse();
-            string err = "";
+            string status = "";
             for (int i = 0; i < webResponse.Headers.Count; i++)
             {
                 if (webResponse.Headers.GetKey(i).Equals("error"))
@@ -621,16 +621,16 @@ namespace Dorsatec
                 }
                 else if (webResponse.Headers.GetKey(i).Equals("status"))
                 {
-                    err = webResponse.Headers[i];
+                    status = webResponse.Headers[i];
                 }
             }
-            if (err.Equals("ok"))
+            if (status.Equals("ok"))
             {
                 File.Delete(fileName);
             }
             else
             {
-                throw new Exception("Send image status " + err);
+                throw new Exception("Send image status " + status);
             }
 
             webResponse.Close();

@@ -33,7 +33,7 @@ namespace RPNExpression
         {
             // Step past this operator: the node just below is the right operand, and its GetValue
             // consumes its own subexpression. For the list 3, 5, minus with Position at 2, a
-            // becomes 5 and Position drops to 0; obj2 then becomes 3 and Position ends at -1,
+            // becomes 5 and Position drops to 0; left then becomes 3 and Position ends at -1,
             // giving 3 - 5 = -2.
             this.Owner.Position--;
             object a = this.Owner.RPNList[this.Owner.Position].GetValue();
@@ -57,68 +57,68 @@ namespace RPNExpression
                     }
                     return -Convert.ToDouble(a);
             }
-            // If the list is exhausted, obj2 stays null, which Convert turns into 0, an empty
+            // If the list is exhausted, left stays null, which Convert turns into 0, an empty
             // string or false, so a binary operator with no left operand still yields a result.
-            object obj2 = null;
+            object left = null;
             if (this.Owner.Position >= 0)
             {
-                obj2 = this.Owner.RPNList[this.Owner.Position].GetValue();
+                left = this.Owner.RPNList[this.Owner.Position].GetValue();
             }
             switch (this.OperatorType)
             {
                 case RPNTokenType.Plus:
                     // Adds as doubles only when IsNumeric accepts both values; otherwise the texts
                     // are joined left then right, so 2 and "ab" give "2ab".
-                    if (this.IsNumeric(a) && this.IsNumeric(obj2))
+                    if (this.IsNumeric(a) && this.IsNumeric(left))
                     {
-                        return (Convert.ToDouble(obj2) + Convert.ToDouble(a));
+                        return (Convert.ToDouble(left) + Convert.ToDouble(a));
                     }
-                    return (Convert.ToString(obj2) + Convert.ToString(a));
+                    return (Convert.ToString(left) + Convert.ToString(a));
 
                 case RPNTokenType.Minus:
-                    return (Convert.ToDouble(obj2) - Convert.ToDouble(a));
+                    return (Convert.ToDouble(left) - Convert.ToDouble(a));
 
-                case RPNTokenType.Mulitiply:
-                    return (Convert.ToDouble(obj2) * Convert.ToDouble(a));
+                case RPNTokenType.Multiply:
+                    return (Convert.ToDouble(left) * Convert.ToDouble(a));
 
                 case RPNTokenType.Divide:
-                    return (Convert.ToDouble(obj2) / Convert.ToDouble(a));
+                    return (Convert.ToDouble(left) / Convert.ToDouble(a));
 
                 case RPNTokenType.Less:
-                    return (Convert.ToDouble(obj2) < Convert.ToDouble(a));
+                    return (Convert.ToDouble(left) < Convert.ToDouble(a));
 
                 case RPNTokenType.Greater:
-                    return (Convert.ToDouble(obj2) > Convert.ToDouble(a));
+                    return (Convert.ToDouble(left) > Convert.ToDouble(a));
 
                 case RPNTokenType.LessOrEqual:
-                    return (Convert.ToDouble(obj2) <= Convert.ToDouble(a));
+                    return (Convert.ToDouble(left) <= Convert.ToDouble(a));
 
-                case RPNTokenType.GreateOrEqual:
-                    return (Convert.ToDouble(a) <= Convert.ToDouble(obj2));
+                case RPNTokenType.GreaterOrEqual:
+                    return (Convert.ToDouble(a) <= Convert.ToDouble(left));
 
                 case RPNTokenType.NotEqual:
                     // Equality is numeric when both sides pass IsNumeric, so 2 and 2.0 match;
                     // otherwise the string forms are compared exactly.
-                    if (this.IsNumeric(a) && this.IsNumeric(obj2))
+                    if (this.IsNumeric(a) && this.IsNumeric(left))
                     {
-                        return (Convert.ToDouble(obj2) != Convert.ToDouble(a));
+                        return (Convert.ToDouble(left) != Convert.ToDouble(a));
                     }
-                    return !Convert.ToString(a).Equals(Convert.ToString(obj2));
+                    return !Convert.ToString(a).Equals(Convert.ToString(left));
 
                 case RPNTokenType.Equal:
-                    if (this.IsNumeric(a) && this.IsNumeric(obj2))
+                    if (this.IsNumeric(a) && this.IsNumeric(left))
                     {
-                        return (Convert.ToDouble(obj2) == Convert.ToDouble(a));
+                        return (Convert.ToDouble(left) == Convert.ToDouble(a));
                     }
-                    return Convert.ToString(a).Equals(Convert.ToString(obj2));
+                    return Convert.ToString(a).Equals(Convert.ToString(left));
 
                 case RPNTokenType.Or:
                     // Both operands were evaluated above, so the right side's list positions are
                     // consumed even when the left side alone decides the result.
-                    return (Convert.ToBoolean(obj2) || Convert.ToBoolean(a));
+                    return (Convert.ToBoolean(left) || Convert.ToBoolean(a));
 
                 case RPNTokenType.And:
-                    return (Convert.ToBoolean(obj2) && Convert.ToBoolean(a));
+                    return (Convert.ToBoolean(left) && Convert.ToBoolean(a));
             }
             throw new Exception("Can't calculate " + RPNTokenType.Not.ToString() + " " + Convert.ToString(a) + ".");
         }

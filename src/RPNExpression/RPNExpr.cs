@@ -210,7 +210,7 @@ namespace RPNExpression
                 {
                     string two = i + 1 < s.Length ? s.Substring(i, 2) : "";
                     if (two == "<=") t.Type = RPNTokenType.LessOrEqual;
-                    else if (two == ">=") t.Type = RPNTokenType.GreateOrEqual;
+                    else if (two == ">=") t.Type = RPNTokenType.GreaterOrEqual;
                     else if (two == "<>") t.Type = RPNTokenType.NotEqual;
                     else
                     {
@@ -222,7 +222,7 @@ namespace RPNExpression
                             case ',': t.Type = RPNTokenType.EndParam; break;
                             case '+': t.Type = RPNTokenType.Plus; break;
                             case '-': t.Type = RPNTokenType.Minus; break;
-                            case '*': t.Type = RPNTokenType.Mulitiply; break;
+                            case '*': t.Type = RPNTokenType.Multiply; break;
                             case '/': t.Type = RPNTokenType.Divide; break;
                             case '=': t.Type = RPNTokenType.Equal; break;
                             case '<': t.Type = RPNTokenType.Less; break;
@@ -323,7 +323,7 @@ namespace RPNExpression
         private void ParseMul()
         {
             this.ParseUnary();
-            while (this.Peek().Type >= RPNTokenType.Mulitiply && this.Peek().Type <= RPNTokenType.Mod)
+            while (this.Peek().Type >= RPNTokenType.Multiply && this.Peek().Type <= RPNTokenType.Mod)
             {
                 Token t = this.Next();
                 this.ParseUnary();
